@@ -175,6 +175,7 @@ internal sealed partial class Studio : Form {
     if (InvokeRequired) BeginInvoke((Action)delegate { Say(s); });
     else Say(s);
   }
+  Action jm;
   public event Action CheckUpdatesRequested {
     add { jm += value; }
     remove { jm -= value; }

@@ -20,7 +20,7 @@ namespace BraveLix
             {
                 // In batch mode the parts are sliced, one plate per stamp, instead of being opened
                 // in the slicer window.
-                if (StampBatch) { SliceBambu(); return; }
+                if (StampBatch) { BambuSliceAsync(); return; }
                 var exported = BambuPieces();
                 if (!FindBambu()) return;
                 // A new GUID folder per call keeps repeated sends from overwriting each other's
@@ -29,47 +29,6 @@ namespace BraveLix
                 LaunchBambu(bambuPath, BambuSlice.WriteParts(root, exported, (double)angle.Value));
                 Say(exported.Count + " peça(s) encaminhadas ao Bambu Studio. Confira a posição na mesa antes de fatiar.");
             });
-        }
-
-        /// <summary>
-        /// This is async void, so every failure has to be caught inside; the catch below reports it
-        /// and resets the status line.
-        /// </summary>
-        async void SliceBambu()
-        {
-            var exported = BambuPieces();
-            bool batch = StampBatch;
-            // Outside batch mode exactly one piece must be in the preview, so zero pieces or
-            // several pieces stop here with a warning.
-            if (!batch && exported.Count != 1) { MessageBox.Show(this, "Na prévia atual há " + exported.Count + " inserto(s). Descubra os limites ou ajuste os altos para separar uma peça.", "Moonbeam Crafts", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
-            // Everything for this run lives under one unique root. The finally block deletes that
-            // root, including its "gcode" subfolder.
-            string root = Path.Combine(Path.GetTempPath(), "BraveLix", "P1S-" + Guid.NewGuid().ToString("N")), outputDir = Path.Combine(root, "gcode"), result = Path.Combine(outputDir, "Mesa.gcode"), config = Path.Combine(root, "config.json");
-            try
-            {
-                if (!batch)
-                {
-                    if (!FindBambu()) return;
-                    BambuSlice.WriteConfig(config);
-                }
-                else { Directory.CreateDirectory(outputDir); ProgramRegistration.Extract("BambuProfile.ps1"); }
-                Status("Fatiando no Bambu Studio CLI…", 0);
-                await Task.Run(delegate
-                {
-                    // Wait blocks a pool thread, not the UI thread. A failure arrives wrapped in
-                    // an AggregateException and is reported by the catch below.
-                    if (batch) SliceStampPlates(exported).Wait();
-                    else
-                    {
-                        string[] files = BambuSlice.WriteParts(Path.Combine(root, "model"), exported, (double)angle.Value);
-                        BambuSlice.Run(bambuPath, files, config, result);
-                    }
-                });
-                Status(batch ? exported.Count + " placa(s) fatiada(s) para P1S." : "Fatiado para P1S.", 100);
-                Say("G-code: " + outputDir);
-            }
-            catch (Exception ex) { Status("Fatiamento automático indisponível.", 0); ShowProblem("Fatiar para P1S", ex); }
-            finally { try { if (Directory.Exists(root)) Directory.Delete(root, true); } catch (Exception) { } }
         }
 
         /// <summary>
@@ -236,43 +195,7 @@ namespace BraveLix
             }
             dirty = true; revision++; ScheduleProjectSave();
             Say("Ajustes aplicados aos " + stampTiles.Count + " carimbos. Cada imagem e seus retoques foram preservados.");
-            if (started) GenerateStampMosaic(true);
-        }
-
-        async void GenerateStampMosaic(bool manual)
-        {
-            if (generating) return;
-            // The overview is shown before generating is set, because ShowStampOverview returns
-            // early while generating is true. The active editor index is remembered because each
-            // loop pass overwrites the controls.
-            SaveStampEditor(); int active = stampEditor; ShowStampOverview(); generating = true; Status("Gerando " + stampTiles.Count + " carimbos…", 10);
-            try
-            {
-                var backup = CaptureControls(); var meshes = new List<Mesh>(); var masks = new List<Mask>();
-                var materials = InkMaterials();
-                if (!StampBatch) for (int i = 0; i < stampTiles.Count; i++) { materials.Add(PartMaterial(stampTiles[i].Name)); stampTiles[i].LetteringCaption = false; }
-                try
-                {
-                    for (int i = 0; i < stampTiles.Count; i++)
-                    {
-                        var tile = stampTiles[i]; RestoreControls(tile.Settings);
-                        // Progress runs from 10 up to below 100. With 4 tiles it shows 10, 32, 55
-                        // and 77.
-                        Status("Gerando carimbo " + (i + 1) + " de " + stampTiles.Count + "…", 10 + i * 90 / stampTiles.Count);
-                        // The UI stays live across these awaits. The generating flag is what
-                        // blocks focus, overview and apply-settings meanwhile.
-                        Mask mask = StampMask(tile), solid = await BuildSolidMask(mask);
-                        tile.LetteringCaption = mask.Letters;
-                        var mesh = await MeshMaker.LimonStampAsync(mask, tile.Name, (double)baseHeight.Value, (double)handleJoin.Value / 100, (double)detail.Value, solid);
-                        if (kind.SelectedIndex == 0) mesh = StampPlacement(mesh, ReadPose(), (double)angle.Value);
-                        tile.Solid = solid; tile.Mesh = mesh; meshes.Add(mesh); masks.Add(mask);
-                    }
-                }
-                finally { RestoreControls(backup); stampEditor = active; if (active >= 0 && active < stampTiles.Count) LoadStampEditor(active); else LoadStampEditor(0); ShowStampOverview(); }
-                if (jm != null) jm(); Status(stampTiles.Count + " carimbos prontos.", 100); Say("Carimbos replicados e visualizados na bancada. Clique em um desenho para editá-lo.");
-            }
-            catch (Exception ex) { History("GenerateStampMosaic failed " + (manual ? "[manual]" : "[automatic]")); ShowProblem("Não foi possível gerar o mosaico", ex); Status("Ajuste os desenhos e gere novamente.", 0); }
-            finally { generating = false; }
+            if (started) Generate(true);
         }
 
         static Mesh StampPlacement(Mesh raw, ModelPose pose, double angle)
@@ -309,24 +232,6 @@ namespace BraveLix
                 Edits = tile.Edits.Any(e => e != 0) ? Convert.ToBase64String(Array.ConvertAll(tile.Edits, x => (byte)x)) : null,
                 Settings = tile.Settings
             }).ToArray();
-        }
-
-        async Task SliceStampPlates(List<Mesh> pieces)
-        {
-            // A full preparation runs when plates are pending or the printer profile needs
-            // installing. Otherwise only missing cut-outs are backfilled.
-            if (StampPlates.Pending(pieces.Count) || PrinterProfileInstaller.NeedsInstall)
-            {
-                Status("Preparando P1S0.4 Moonbeam…", 0);
-                // Pieces are prepared concurrently. WhenAll keeps the results in piece order.
-                var files = await Task.WhenAll(pieces.Select((piece, i) => StampPlates.PrepareAsync(piece, i)));
-                await Task.Run(() => StampPlates.Finish(bambuPath, PrinterProfileInstaller.ProfileDirectory, files));
-            }
-            else if (StampPlates.NeedsBackfill(pieces.Count))
-            {
-                Status("Atualizando recortes de 102 mm…", 0);
-                await Task.Run(() => StampPlates.Backfill(pieces.Count, i => Link(pieces[i])));
-            }
         }
 
         void RestoreStampTiles(ProjectDocument doc)

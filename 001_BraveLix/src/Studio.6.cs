@@ -15,7 +15,7 @@ namespace BraveLix
         /// Runs one generation at a time. A manual request made while one is running is queued and
         /// rerun afterwards; an automatic request at that moment is dropped.
         /// </summary>
-        async void GenerateAsync(bool manual)
+        async void GenerateModel(bool manual)
         {
             // Awaits below resume on the current context. Without a
             // WindowsFormsSynchronizationContext, the code after them would touch controls off the
@@ -23,7 +23,7 @@ namespace BraveLix
             EnsureUiContext();
             if (generating) { if (manual) queued = true; return; }
             autoApply = false;
-            if (StampBatch) { GenerateStampMosaic(manual); return; }
+            if (StampBatch) { Generate(manual); return; }
             FlushEditor();
             // Lettering reads form fields; the other kinds use the edited image.
             bool sign = kind.SelectedIndex == 2;
@@ -102,7 +102,7 @@ namespace BraveLix
                 var original = solids[source];
                 if (kind.SelectedIndex == 2 && original.Name == "nome") throw new InvalidOperationException("O nome do letreiro é uma peça única. Selecione a inicial para dividir.");
                 var operation = new CutSetting(original.Name, axis.SelectedIndex == 0, (double)cutPosition.Value, pin.Checked, (double)pinDiameter.Value, (double)pinGap.Value);
-                // Setting generating makes GenerateAsync queue instead of running alongside the
+                // Setting generating makes GenerateModel queue instead of running alongside the
                 // cut.
                 int revision = this.revision; generating = true;
                 try
@@ -138,7 +138,6 @@ namespace BraveLix
             }
             catch (Exception exception) { if (!IsDisposed) Say(exception.Message); }
         }
-        internal static void EnsureUiContext() { if (SynchronizationContext.Current == null) SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext()); }
         public async void ExportComponentsAsync()
         {
             if (exportingComponents) return;
@@ -189,7 +188,7 @@ namespace BraveLix
                 // Pieces are gathered before looking for Bambu Studio.
                 var pieces = BambuPieces();
                 if (!FindBambu()) return;
-                if (StampBatch) { await SliceStampPlates(pieces); return; }
+                if (StampBatch) { await ExportStampPlates(pieces); return; }
                 string output;
                 using (var save = new System.Windows.Forms.SaveFileDialog {
                     Title = "Salvar projeto fatiado para Bambu Lab P1S",

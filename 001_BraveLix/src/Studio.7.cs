@@ -104,6 +104,19 @@ namespace BraveLix
             if (!IsDisposed && strictStamps && revision == issued && !dirty) ShowStampOverview();
         }
 
+        /// <summary>
+        /// Runs on a worker thread: builds one tile's solid, turns it into a checked mesh and
+        /// bakes the tile's pose and angle into it.
+        /// </summary>
+        private static Tuple<Solid, Mesh> BuildStampTile(Mask mask, Func<Mask, List<Solid>> generator, ModelPose pose, double angle,
+            IProgress<Tuple<int, string>> reporter)
+        {
+            reporter.Report(Tuple.Create(35, "Gerando o relevo do carimbo…"));
+            var solid = generator(mask).Single();
+            reporter.Report(Tuple.Create(75, "Montando a malha de " + solid.Name + "…"));
+            return Tuple.Create(solid, StampPlacement(Build(new[] { solid }).Single(), pose, angle));
+        }
+
         private async Task ExportStampPlates(List<Mesh> pieces)
         {
             string folder;
