@@ -123,7 +123,7 @@ namespace BraveLix
             pin = Check("Pino de encaixe", true); pinDiameter = Number(1, 20, 4, 1); pinGap = Number(0, 2, 0.2m, 2);
             plate = Pick("Textured PEI Plate", "High Temp Plate"); abs = Pick("Generic ABS", "Bambu ABS");
             printSupports = Check("Suportes", false);
-            projectTitle = new TextBox { Width = 240, BorderStyle = BorderStyle.FixedSingle, BackColor = StarTheme.Input, ForeColor = Ink, Margin = new Padding(8, 13, 8, 0) };
+            projectTitle = new TextBox { Width = 220, BorderStyle = BorderStyle.FixedSingle, BackColor = StarTheme.Input, ForeColor = Ink, Margin = new Padding(8, 13, 8, 0) };
 
             brushTimer = new Timer { Interval = 90 }; brushTimer.Tick += FireBrush;
             textTimer = new Timer { Interval = 400 }; textTimer.Tick += FireText;
@@ -258,7 +258,7 @@ namespace BraveLix
             stampTool.SelectedIndexChanged += delegate { viewer.GizmoMode = stampTool.SelectedIndex; };
             stampGizmoTool = stampTool;
             stampEditorHint = Hint("O traço escuro vira o relevo ou define o contorno.");
-            workspaceTitleRow = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, RowCount = 1, Margin = Padding.Empty, BackColor = Panel };
+            workspaceTitleRow = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, Margin = Padding.Empty, BackColor = Panel };
             workspaceTitleRow.Controls.Add(Title("Desenho"), 0, 0);
             workspaceTitleRow.Controls.Add(stampEditorHint, 1, 0);
             var viewCell = new Panel { Dock = DockStyle.Fill, Margin = Padding.Empty, BackColor = StarTheme.Viewport };
@@ -270,7 +270,7 @@ namespace BraveLix
             applyStampSettings = Button("Aplicar a todos os carimbos", ApplyStampSettings, true);
             var leftGrip = new SplitGrip(false); var leftTabsGrip = new SplitGrip(false);
             workspaceLeft = Section(5);
-            workspaceLeft.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            workspaceLeft.RowStyles.Add(new RowStyle(SizeType.Absolute, 34));
             workspaceLeft.RowStyles.Add(new RowStyle(SizeType.Absolute, 400));
             workspaceLeft.RowStyles.Add(stampEditorRow = new RowStyle(SizeType.Absolute, editorTabs.RowHeight));
             workspaceLeft.RowStyles.Add(stampActionRow = new RowStyle(SizeType.Absolute, 0));
@@ -347,7 +347,13 @@ namespace BraveLix
                 header.Controls.Add(mode);
             }
             header.Controls.Add(projectTitle);
-            foreach (var action in new[] { Button("Início", NewProject), Button("Salvar", SaveProjectNow, true), Button("Salvar configurações", SavePreset), Button("Carregar configurações", LoadPreset) })
+            // "Modelo" holds the settings files, as RestoreLatest's message names it.
+            var presets = Button("Modelo ▾", delegate { });
+            var presetMenu = new ContextMenuStrip();
+            presetMenu.Items.Add("Salvar configurações…", null, delegate { SavePreset(); });
+            presetMenu.Items.Add("Carregar configurações…", null, delegate { LoadPreset(); });
+            presets.Click += delegate { presetMenu.Show(presets, 0, presets.Height); };
+            foreach (var action in new[] { Button("Início", NewProject), Button("Salvar", SaveProjectNow, true), presets })
             {
                 action.Margin = new Padding(0, 11, 6, 0);
                 header.Controls.Add(action);
