@@ -73,8 +73,9 @@ namespace BraveLix
                             : solid.At(i - 1, j - 1, k - 1) ? 1 : -1;
                     }
             });
-            var welded = new Dictionary<long, int>();
+            var welded = new Dictionary<long, int>(EdgeKeyComparer.Instance);
             var corner = new int[8];
+            int[] inner = new int[4], outer = new int[4];
             for (int k = 0; k + 1 < nz; k++) for (int j = 0; j + 1 < ny; j++) for (int i = 0; i + 1 < nx; i++)
                     {
                         int inside = 0;
@@ -84,26 +85,26 @@ namespace BraveLix
                             if (field[corner[c]] > 0) inside++;
                         }
                         if (inside == 0 || inside == 8) continue;
-                        foreach (var tetrahedron in tetrahedra) March(mesh, welded, field, nx, ny, origin, solid, corner, tetrahedron);
+                        foreach (var tetrahedron in tetrahedra) March(mesh, welded, field, nx, ny, origin, solid, corner, tetrahedron, inner, outer);
                     }
             return mesh;
         }
 
-        private static void March(Mesh mesh, Dictionary<long, int> welded, float[] field, int nx, int ny, double origin, Solid solid, int[] corner, int[] tetrahedron)
+        private static void March(Mesh mesh, Dictionary<long, int> welded, float[] field, int nx, int ny, double origin, Solid solid, int[] corner, int[] tetrahedron, int[] inner, int[] outer)
         {
-            var inner = new List<int>(4); var outer = new List<int>(4);
-            foreach (int c in tetrahedron) (field[corner[c]] > 0 ? inner : outer).Add(corner[c]);
-            if (inner.Count == 0 || outer.Count == 0) return;
+            int ins = 0, outs = 0;
+            foreach (int c in tetrahedron) if (field[corner[c]] > 0) inner[ins++] = corner[c]; else outer[outs++] = corner[c];
+            if (ins == 0 || outs == 0) return;
             // Any inside-to-outside direction across the tetrahedron points out of the surface.
-            Func<int, int, int> cut = (a, b) => Crossing(mesh, welded, field, nx, ny, origin, solid, a, b);
             Vertex from = Position(inner[0], nx, ny, origin, solid), to = Position(outer[0], nx, ny, origin, solid);
-            if (inner.Count == 1) Face(mesh, cut(inner[0], outer[0]), cut(inner[0], outer[1]), cut(inner[0], outer[2]), from, to);
-            else if (outer.Count == 1) Face(mesh, cut(inner[0], outer[0]), cut(inner[1], outer[0]), cut(inner[2], outer[0]), from, to);
+            if (ins == 1) Face(mesh, Crossing(mesh, welded, field, nx, ny, origin, solid, inner[0], outer[0]), Crossing(mesh, welded, field, nx, ny, origin, solid, inner[0], outer[1]), Crossing(mesh, welded, field, nx, ny, origin, solid, inner[0], outer[2]), from, to);
+            else if (outs == 1) Face(mesh, Crossing(mesh, welded, field, nx, ny, origin, solid, inner[0], outer[0]), Crossing(mesh, welded, field, nx, ny, origin, solid, inner[1], outer[0]), Crossing(mesh, welded, field, nx, ny, origin, solid, inner[2], outer[0]), from, to);
             else
             {
                 // Two inside, two outside: the crossings on edges a-c, a-d, b-d and b-c form a
                 // quad in that order.
-                int ac = cut(inner[0], outer[0]), ad = cut(inner[0], outer[1]), bd = cut(inner[1], outer[1]), bc = cut(inner[1], outer[0]);
+                int ac = Crossing(mesh, welded, field, nx, ny, origin, solid, inner[0], outer[0]), ad = Crossing(mesh, welded, field, nx, ny, origin, solid, inner[0], outer[1]);
+                int bd = Crossing(mesh, welded, field, nx, ny, origin, solid, inner[1], outer[1]), bc = Crossing(mesh, welded, field, nx, ny, origin, solid, inner[1], outer[0]);
                 Face(mesh, ac, ad, bd, from, to);
                 Face(mesh, ac, bd, bc, from, to);
             }
