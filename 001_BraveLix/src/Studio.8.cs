@@ -341,7 +341,7 @@ namespace BraveLix
             for (int i = 0; i < ProjectLibrary.Kinds.Length; i++)
             {
                 int type = i;
-                var mode = new StarButton(false) { Text = ProjectLibrary.Kinds[i], Margin = new Padding(0, 11, 6, 0) };
+                var mode = new StarButton(false) { Text = ProjectLibrary.Kinds[i], Font = StarTheme.Small, Margin = new Padding(0, 12, 4, 0) };
                 mode.Click += delegate { SwitchMode(type); };
                 modeButtons.Add(mode);
                 header.Controls.Add(mode);
