@@ -60,6 +60,14 @@ namespace BraveLix.Tests
             var stamp = Build(solids).Single();
             Assert.Equal("carimbo", stamp.Name);
             Assert.True(stamp.Connected());
+            // Triangles wind counter-clockwise seen from outside, so the signed volume is positive.
+            double volume = 0;
+            for (int t = 0; t < stamp.Indices.Count; t += 3)
+            {
+                Vertex a = stamp.Vertices[stamp.Indices[t]], b = stamp.Vertices[stamp.Indices[t + 1]], c = stamp.Vertices[stamp.Indices[t + 2]];
+                volume += (a.X * (b.Y * c.Z - b.Z * c.Y) - a.Y * (b.X * c.Z - b.Z * c.X) + a.Z * (b.X * c.Y - b.Y * c.X)) / 6;
+            }
+            Assert.InRange(volume, 1500, Math.PI * 11.5 * 11.5 * 17);
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".stl");
             try
             {
