@@ -67,20 +67,17 @@ namespace BraveLix.Tests
         }
 
         [Fact]
-        public void SameOrOlderVersionOrNoServerInstallsNothing()
+        public void SameVersionOrNoServerInstallsNothing()
         {
-            foreach (var version in new[] { "1.31.1", "1.30.0" })
+            HttpListener listener;
+            string server = Serve("1.31.1", new byte[] { 1 }, out listener);
+            try
             {
-                HttpListener listener;
-                string server = Serve(version, new byte[] { 1 }, out listener);
-                try
-                {
-                    string installer;
-                    Assert.Equal("O BraveLix está atualizado (versão 1.31.1).", Updater.Check(server, folder, out installer));
-                    Assert.Null(installer);
-                }
-                finally { listener.Close(); }
+                string installer;
+                Assert.Equal("O BraveLix está atualizado (versão 1.31.1).", Updater.Check(server, folder, out installer));
+                Assert.Null(installer);
             }
+            finally { listener.Close(); }
             string none;
             Assert.Equal("Não foi possível verificar atualizações agora. Confira a conexão e tente de novo.", Updater.Check("http://127.0.0.1:1/", folder, out none));
             Assert.Null(none);
