@@ -151,7 +151,7 @@ namespace BraveLix {
 
         public void FlipSelection(bool horizontal) {
             int x0, y0, x1, y1;
-            if (!Bounds(out x0, out y0, out x1, out y1)) return;
+            if (!SelectionBounds(out x0, out y0, out x1, out y1)) return;
             Transform((x, y) => horizontal ? new PointF(x0 + x1 + 1 - x, y) : new PointF(x, y0 + y1 + 1 - y));
         }
 
@@ -161,7 +161,7 @@ namespace BraveLix {
         /// </summary>
         public void RotateSelection(bool right) {
             int x0, y0, x1, y1;
-            if (!Bounds(out x0, out y0, out x1, out y1)) return;
+            if (!SelectionBounds(out x0, out y0, out x1, out y1)) return;
             float cx = (x0 + x1 + 1) / 2f, cy = (y0 + y1 + 1) / 2f;
             // Inverse mapping: the source of a target point.
             Transform((x, y) => right ? new PointF(cx + (y - cy), cy - (x - cx)) : new PointF(cx - (y - cy), cy + (x - cx)));
@@ -169,12 +169,12 @@ namespace BraveLix {
 
         public void ScaleSelection(double factor) {
             int x0, y0, x1, y1;
-            if (!Bounds(out x0, out y0, out x1, out y1) || factor <= 0) return;
+            if (!SelectionBounds(out x0, out y0, out x1, out y1) || factor <= 0) return;
             float cx = (x0 + x1 + 1) / 2f, cy = (y0 + y1 + 1) / 2f;
             Transform((x, y) => new PointF(cx + (float)((x - cx) / factor), cy + (float)((y - cy) / factor)));
         }
 
-        private bool Bounds(out int x0, out int y0, out int x1, out int y1) {
+        private bool SelectionBounds(out int x0, out int y0, out int x1, out int y1) {
             x0 = y0 = int.MaxValue; x1 = y1 = -1;
             if (selection == null || mask == null) return false;
             for (int i = 0; i < selection.Length; i++) if (selection[i]) {

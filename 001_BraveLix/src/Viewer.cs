@@ -132,7 +132,7 @@ namespace BraveLix
                 if (mesh.Vertices.Count == 0) continue;
                 var offset = overview ? new Vector3D((n % columns - (columns - 1) / 2.0) * cell, -(n / columns) * cell, 0) : new Vector3D();
                 var model = new GeometryModel3D(Geometry(mesh, offset), null);
-                Paint(model, mesh.Name, index);
+                Tint(model, mesh.Name, index);
                 parts.Children.Add(model);
                 pieceOf[model] = index;
                 if (focus >= 0 && index == focus) parts.Children.Add(Frame(mesh, offset));
@@ -146,7 +146,7 @@ namespace BraveLix
         {
             initialColor = Color.FromRgb(initial.R, initial.G, initial.B);
             nameColor = Color.FromRgb(name.R, name.G, name.B);
-            foreach (var pair in pieceOf) Paint(pair.Key, meshes[pair.Value].Name, pair.Value);
+            foreach (var pair in pieceOf) Tint(pair.Key, meshes[pair.Value].Name, pair.Value);
         }
 
         /// <summary>
@@ -235,7 +235,7 @@ namespace BraveLix
         /// cutters the RRGGBB their names carry; the rest a light neutral. Unselected parts are
         /// dimmed while one is selected.
         /// </summary>
-        private void Paint(GeometryModel3D model, string name, int index)
+        private void Tint(GeometryModel3D model, string name, int index)
         {
             Color color = Color.FromRgb(214, 218, 226);
             string bare = name ?? "";
