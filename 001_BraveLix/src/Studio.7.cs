@@ -76,7 +76,7 @@ namespace BraveLix
                 for (var i = 0; i < targets.Length; i++)
                 {
                     if (result[i] == null) continue;
-                    targets[i].Solid = result[i].Item1; targets[i].Mesh = result[i].Item2;
+                    targets[i].Solid = result[i].Item1; targets[i].Mesh = result[i].Item2; targets[i].Mesh.Name = targets[i].Name;
                 }
                 solids = targets.Select(tile => tile.Solid).ToList();
                 meshes = targets.Select(tile => tile.Mesh).ToList();
