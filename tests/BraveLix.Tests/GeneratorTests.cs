@@ -14,15 +14,20 @@ namespace BraveLix.Tests
     /// </summary>
     public class GeneratorTests
     {
-        internal static Mask Drawing(Action<Graphics> draw, int size = 160)
+        private static byte[] Grey(Action<Graphics> draw, int w, int h)
         {
-            using (var bitmap = new Bitmap(size, size))
+            using (var bitmap = new Bitmap(w, h))
             {
                 using (var g = Graphics.FromImage(bitmap)) { g.Clear(Color.White); draw(g); }
-                var grey = new byte[size * size];
-                for (int y = 0; y < size; y++) for (int x = 0; x < size; x++) grey[y * size + x] = (byte)(bitmap.GetPixel(x, y).GetBrightness() * 255);
-                return PhotoConversion.Convert(grey, size, size, 14, PhotoConversion.Artwork, 50, 128, false);
+                var grey = new byte[w * h];
+                for (int y = 0; y < h; y++) for (int x = 0; x < w; x++) grey[y * w + x] = (byte)(bitmap.GetPixel(x, y).GetBrightness() * 255);
+                return grey;
             }
+        }
+
+        internal static Mask Drawing(Action<Graphics> draw, int size = 160)
+        {
+            return PhotoConversion.Convert(Grey(draw, size, size), size, size, 14, PhotoConversion.Artwork, 50, 128, false);
         }
 
         internal static Mask Ring() { return Drawing(g => { using (var pen = new Pen(Color.Black, 12)) g.DrawEllipse(pen, 35, 35, 90, 90); }); }
@@ -131,8 +136,34 @@ namespace BraveLix.Tests
         {
             var stamp = Solid.Generate(Ring(), 20, 4, 4, 1.4, true, true, handleHeight: 8, handleWidth: 16)[0];
             Assert.Equal(new[] { "desenho", "base", "cabo" }, Build(stamp.Components()).Select(m => m.Name));
+            // Without a pin the halves meet at the cut plane and neither crosses it.
+            var plain = Build(stamp.Split(true, 50, false, 2, 0.2));
+            double plane = plain[1].Vertices.Min(v => v.X);
+            Assert.InRange(plain[0].Vertices.Max(v => v.X), plane - stamp.Step / 2, plane);
+            // The pin of the first half reaches past the plane, 85% of its 2 mm diameter; the
+            // second half keeps to its side.
             var halves = Build(stamp.Split(true, 50, true, 2, 0.2));
             Assert.Equal(new[] { "carimbo-A", "carimbo-B" }, halves.Select(m => m.Name));
+            Assert.InRange(halves[0].Vertices.Max(v => v.X) - plane, 1.2, 2.2);
+            Assert.InRange(halves[1].Vertices.Min(v => v.X), plane - 1e-6, plane + stamp.Step / 2);
+        }
+
+        [Fact]
+        public void SheetSplitsIntoOneStampPerDrawingInRowOrder()
+        {
+            // Three drawings in the upper row and two in the lower one, drawn out of order.
+            var drawings = new[] { new Rectangle(250, 150, 60, 60), new Rectangle(40, 30, 60, 60), new Rectangle(250, 30, 60, 60), new Rectangle(40, 150, 60, 60), new Rectangle(145, 35, 60, 50) };
+            var sheet = Grey(g => { foreach (var r in drawings) g.FillEllipse(Brushes.Black, r); }, 360, 240);
+            var found = StampSheet.Find(sheet, 360, 240);
+            var expected = new[] { drawings[1], drawings[4], drawings[2], drawings[3], drawings[0] };
+            Assert.Equal(expected.Length, found.Length);
+            for (int i = 0; i < found.Length; i++)
+            {
+                Assert.True(Rectangle.Inflate(expected[i], 3, 3).Contains(found[i]), found[i] + " is not drawing " + i);
+                Assert.True(Rectangle.Inflate(found[i], 3, 3).Contains(expected[i]), found[i] + " misses part of drawing " + i);
+            }
+            // A single drawing is not a sheet: fewer than two give no grid.
+            Assert.Empty(StampSheet.Find(Grey(g => g.FillEllipse(Brushes.Black, drawings[1]), 360, 240), 360, 240));
         }
 
         [Fact]

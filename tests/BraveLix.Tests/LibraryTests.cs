@@ -97,5 +97,32 @@ namespace BraveLix.Tests
                 Assert.Equal(0, dialogs);
             }
         }
+
+        [Fact]
+        public void ReleaseNoticeShowsTheCurrentNotesAfterAnUpdate()
+        {
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "versao-vista.txt"), "1.31.0\n");
+            using (var owner = new Form())
+            using (var watch = new System.Windows.Forms.Timer { Interval = 200 })
+            {
+                string title = null; ReleaseHistory.Entry[] shown = null;
+                watch.Tick += delegate
+                {
+                    foreach (Form open in Application.OpenForms.Cast<Form>().Where(f => f is ReleaseDialog).ToList())
+                    {
+                        title = open.Text;
+                        var timeline = open.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).OfType<TimelineView>().Single();
+                        shown = (ReleaseHistory.Entry[])typeof(TimelineView).GetField("entries", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(timeline);
+                        open.Close();
+                    }
+                };
+                watch.Start();
+                ReleaseHistory.ShowIfUpdated(owner, folder);
+                Assert.Equal("O BraveLix foi atualizado para a versão 1.31.1", title);
+                Assert.Equal(new[] { "1.31.1" }, shown.Select(e => e.Version));
+                Assert.Equal(Updater.CurrentText, File.ReadAllText(Path.Combine(folder, "versao-vista.txt")));
+            }
+        }
     }
 }
