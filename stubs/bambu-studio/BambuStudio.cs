@@ -1,6 +1,6 @@
 // Stand-in for Bambu Studio (not the real slicer): it only does what BraveLix asks of it.
 // With --slice it reads the STL parts it is given and the profiles of --load-settings and
-// --load-filaments, and writes <--outputdir>/<--export-3mf>: a zip whose Metadata/plate_1.gcode
+// --load-filaments, and writes <--outputdir>/<--export-3mf>: a zip whose placa.gcode
 // outlines each part's bounds layer by layer and ends with the settings it was given. A part
 // with no triangles can't be sliced: exit code 1. Without --slice it accepts the files it is
 // asked to open and exits.
@@ -56,15 +56,14 @@ internal static class BambuStudio
             gcode.AppendLine("; CONFIG_BLOCK_END");
             string output = Path.Combine(Value(options, "--outputdir"), Value(options, "--export-3mf"));
             using (var archive = ZipFile.Open(output, ZipArchiveMode.Create))
-            using (var writer = new StreamWriter(archive.CreateEntry("Metadata/plate_1.gcode").Open(), new UTF8Encoding(false)))
+            using (var writer = new StreamWriter(archive.CreateEntry("placa.gcode").Open(), new UTF8Encoding(false)))
                 writer.Write(gcode.ToString());
             return 0;
         }
-        catch (Exception error) when (error is IOException || error is ArgumentException || error is InvalidOperationException || error is UnauthorizedAccessException)
-        {
-            Console.Error.WriteLine(error.Message);
-            return 1;
-        }
+        catch (IOException error) { Console.Error.WriteLine(error.Message); return 1; }
+        catch (ArgumentException error) { Console.Error.WriteLine(error.Message); return 1; }
+        catch (InvalidOperationException error) { Console.Error.WriteLine(error.Message); return 1; }
+        catch (UnauthorizedAccessException error) { Console.Error.WriteLine(error.Message); return 1; }
     }
 
     private static string Value(Dictionary<string, string> options, string key) { string value; return options.TryGetValue(key, out value) ? value : ""; }
