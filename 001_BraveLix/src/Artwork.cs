@@ -34,7 +34,7 @@ namespace BraveLix {
         private int imageW, imageH;
         private double zoom = 1, scale = 1;
         private PointF pan, panOrigin, origin;
-        private Point panStart, last;
+        private Point panStart;
         private bool panning, stroking, moving, marking;
         private readonly List<PointF> marquee = new List<PointF>();
         private PointF markStart, moveStart, lastDab;
@@ -236,10 +236,6 @@ namespace BraveLix {
             if (marking && marquee.Count > 1)
                 using (var pen = new Pen(StarTheme.Accent, 1f) { DashStyle = DashStyle.Dash })
                     g.DrawLines(pen, marquee.Select(p => new PointF(origin.X + p.X * (float)scale, origin.Y + p.Y * (float)scale)).ToArray());
-            if (colors == null && (mode == BrushTool || mode == EraserTool || mode == LineTool) && ClientRectangle.Contains(last)) {
-                float r = (float)(BrushRadius * scale);
-                using (var pen = new Pen(mode == EraserTool ? StarTheme.Danger : StarTheme.Accent)) g.DrawEllipse(pen, last.X - r, last.Y - r, 2 * r, 2 * r);
-            }
         }
 
         protected override void OnMouseWheel(MouseEventArgs e) {
@@ -265,7 +261,6 @@ namespace BraveLix {
 
         protected override void OnMouseMove(MouseEventArgs e) {
             base.OnMouseMove(e);
-            last = e.Location;
             if (panning) { pan = new PointF(panOrigin.X + e.X - panStart.X, panOrigin.Y + e.Y - panStart.Y); Invalidate(); return; }
             var p = ToImage(e.Location);
             if (stroking) {
@@ -320,8 +315,6 @@ namespace BraveLix {
             if (marking) { marking = false; marquee.Clear(); Invalidate(); }
             if (stroking) { stroking = false; Finish(); }
         }
-
-        protected override void OnMouseLeave(EventArgs e) { base.OnMouseLeave(e); last = new Point(-1000, -1000); Invalidate(); }
 
         private void Dab(PointF p) {
             if (PaintMask != null) PaintMask((int)Math.Floor(p.X), (int)Math.Floor(p.Y), mode != EraserTool);

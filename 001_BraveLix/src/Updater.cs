@@ -53,10 +53,8 @@ namespace BraveLix
                     newest = Trim(newest);
                     if (newest <= Current) return "O BraveLix está atualizado (versão " + CurrentText + ").";
                     Directory.CreateDirectory(folder);
-                    string target = Path.Combine(folder, "BraveLixSetup-" + newest.ToString(3) + ".exe"), partial = target + ".parcial";
-                    web.DownloadFile(root + "BraveLixSetup.exe", partial);
-                    if (File.Exists(target)) File.Delete(target);
-                    File.Move(partial, target);
+                    string target = Path.Combine(folder, "BraveLixSetup-" + newest.ToString(3) + ".exe");
+                    web.DownloadFile(root + "BraveLixSetup.exe", target);
                     installer = target;
                     return "Instalando a versão " + newest.ToString(3) + "…";
                 }
@@ -88,7 +86,8 @@ namespace BraveLix
             show(message, false);
             if (installer == null) return;
             try { Process.Start(Command(installer)).Dispose(); }
-            catch (Exception error) when (error is System.ComponentModel.Win32Exception || error is IOException) { show("Não foi possível iniciar o instalador da atualização.", false); return; }
+            catch (System.ComponentModel.Win32Exception) { show("Não foi possível iniciar o instalador da atualização.", false); return; }
+            catch (IOException) { show("Não foi possível iniciar o instalador da atualização.", false); return; }
             window.Close();
         }
     }
