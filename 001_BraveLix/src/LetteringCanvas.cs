@@ -143,6 +143,7 @@ namespace BraveLix {
                                 using (SolidBrush c = new SolidBrush(Settings.Paints[i].Color))
                                     e.Graphics.FillPath(c, art.Paints[i]);
                             e.Graphics.Clip = keep;
+                            keep.Dispose();
                         }
                         // The name is filled after the paints, so it covers them where they
                         // overlap.

@@ -29,7 +29,7 @@ namespace BraveLix {
         /// passes times; the frame border keeps its hard values.</summary>
         public float[] Coverage(int passes) {
             var cur = this.Data.Select(on => on ? 1f : 0f).ToArray();
-            var next = new float[this.Data.Length];
+            var next = (float[])cur.Clone();
             for (var p = 0; p < passes; p++) {
                 for (var y = 1; y < this.H - 1; y++) {
                     for (var x = 1; x < this.W - 1; x++) {

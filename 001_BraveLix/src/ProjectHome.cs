@@ -398,7 +398,10 @@ namespace BraveLix
             {
                 TextRenderer.DrawText(g, "O que vamos criar hoje?", title, new Point(26, 22), Color.White);
             }
-            TextRenderer.DrawText(g, "Escolha um tipo de projeto abaixo ou continue um recente. Tudo é salvo automaticamente.", new Font("Segoe UI", 10F), new Point(28, 62), Color.FromArgb(220, 226, 255));
+            using (Font body = new Font("Segoe UI", 10F))
+            {
+                TextRenderer.DrawText(g, "Escolha um tipo de projeto abaixo ou continue um recente. Tudo é salvo automaticamente.", body, new Point(28, 62), Color.FromArgb(220, 226, 255));
+            }
         }
     }
 }

@@ -67,8 +67,8 @@ namespace BraveLix {
 		protected override void OnMouseLeave(EventArgs e) { base.OnMouseLeave(e); hover = false; Invalidate(); }
 		protected override void OnMouseWheel(MouseEventArgs e) { base.OnMouseWheel(e); Value += Math.Sign(e.Delta); }
 		protected override bool IsInputKey(Keys key) {
-			// Left and Right are claimed so they step the value instead of moving focus.
-			if (key == Keys.Left || key == Keys.Right) return true;
+			// The arrows are claimed so they step the value instead of moving focus.
+			if (key == Keys.Left || key == Keys.Right || key == Keys.Up || key == Keys.Down) return true;
 			return base.IsInputKey(key);
 		}
 		protected override void OnKeyDown(KeyEventArgs e) {
@@ -98,8 +98,8 @@ namespace BraveLix {
 			if (TickStep > 0 && maximum > minimum)
 			using (var marks = new Pen(StarTheme.Blend(StarTheme.Border, Color.White, .25)))
 			using (var text = new SolidBrush(StarTheme.Muted))
-			using (Font font = new Font("Segoe UI", 7)) {
-				StringFormat center = new StringFormat { Alignment = StringAlignment.Center };
+			using (Font font = new Font("Segoe UI", 7))
+			using (StringFormat center = new StringFormat { Alignment = StringAlignment.Center }) {
 				// Minor ticks fall at half of TickStep, at least 1. The loop counts from 0, and
 				// steps below minimum are drawn at minimum. With minimum 1 and TickStep 10, v = 0
 				// gives a major tick labelled "1", and v = 5 gives a minor one at 5.

@@ -22,7 +22,9 @@ namespace BraveLix {
     public override Size GetPreferredSize(Size proposed) {
       // Width is measured with the bold face even while inactive, so a tab keeps the same size
       // when it becomes active and the tab strip does not shift.
-      int w = TextRenderer.MeasureText(Text, new Font(Font, FontStyle.Bold), Size.Empty, TextFormatFlags.SingleLine | TextFormatFlags.NoPadding).Width;
+      int w;
+      using (Font bold = new Font(Font, FontStyle.Bold))
+        w = TextRenderer.MeasureText(Text, bold, Size.Empty, TextFormatFlags.SingleLine | TextFormatFlags.NoPadding).Width;
       // Two pixels of slack are added to text plus padding, and the height is fixed at 34; a 50 px
       // label gives 50 + 18 + 2 = 70.
       return new Size(w + Padding.Horizontal + 2, 34);

@@ -129,6 +129,10 @@ namespace BraveLix.Tests
             var meshes = Build(ModularCutter.Generate(rgb, size, size, 40, 3, 8, 1.2, 2.7, new CutterOptions()));
             Assert.Equal(2, meshes.Count);
             Assert.All(meshes, m => Assert.StartsWith("cortador-", m.Name));
+            // A colour region can reach the frame; its border cells keep their value after one pass.
+            var edge = new Mask(4, 4);
+            edge.Data[0] = true;
+            Assert.Equal(1f, edge.Coverage(1)[0]);
         }
 
         [Fact]
