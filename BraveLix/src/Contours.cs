@@ -28,10 +28,10 @@ namespace BraveLix
             var points = new Dictionary<int, ContourPoint>();
             var coverage = mask.Coverage(1);
             int coverageWidth = mask.W;
-            var case_ = new int[4];
-            int parts, above, right, below, left;
-            bool caseValue;
-            double above2, right2, below2, left2;
+            var crossings = new int[4];
+            int crossingCount, top, right, bottom, left;
+            bool joinTopRight;
+            double topLeft, topRight, bottomRight, bottomLeft;
             const double level = 0.407;
             for (int y = 0; y < mask.H - 1; y++)
                 for (int x = 0; x < coverageWidth - 1; x++)
@@ -41,31 +41,30 @@ namespace BraveLix
                     // neighbour's left edge, and its bottom edge is the lower cell's top edge, so
                     // links from both cells meet.
                     int index = y * coverageWidth + x;
-                    parts = 0;
-                    // Corners run clockwise from top left: above2, right2, below2, left2.
+                    crossingCount = 0;
                     // Crossings are interpolated linearly along each edge.
-                    above2 = coverage[index]; right2 = coverage[index + 1];
-                    below2 = coverage[index + 1 + coverageWidth]; left2 = coverage[index + coverageWidth];
-                    if ((above2 > level) != (right2 > level))
-                    { above = 2 * index; case_[parts++] = above; points[above] = new ContourPoint(x + 0.5 + (level - above2) / (right2 - above2), y + 0.5); }
-                    if ((right2 > level) != (below2 > level))
-                    { right = 2 * (index + 1) + 1; case_[parts++] = right; points[right] = new ContourPoint(x + 1.5, y + 0.5 + (level - right2) / (below2 - right2)); }
-                    if ((left2 > level) != (below2 > level))
-                    { below = 2 * (index + coverageWidth); case_[parts++] = below; points[below] = new ContourPoint(x + 0.5 + (level - left2) / (below2 - left2), y + 1.5); }
-                    if ((above2 > level) != (left2 > level))
-                    { left = 2 * index + 1; case_[parts++] = left; points[left] = new ContourPoint(x + 0.5, y + 0.5 + (level - above2) / (left2 - above2)); }
-                    // A cell has 0, 2 or 4 crossings, which case_ holds in top, right, bottom,
+                    topLeft = coverage[index]; topRight = coverage[index + 1];
+                    bottomRight = coverage[index + 1 + coverageWidth]; bottomLeft = coverage[index + coverageWidth];
+                    if ((topLeft > level) != (topRight > level))
+                    { top = 2 * index; crossings[crossingCount++] = top; points[top] = new ContourPoint(x + 0.5 + (level - topLeft) / (topRight - topLeft), y + 0.5); }
+                    if ((topRight > level) != (bottomRight > level))
+                    { right = 2 * (index + 1) + 1; crossings[crossingCount++] = right; points[right] = new ContourPoint(x + 1.5, y + 0.5 + (level - topRight) / (bottomRight - topRight)); }
+                    if ((bottomLeft > level) != (bottomRight > level))
+                    { bottom = 2 * (index + coverageWidth); crossings[crossingCount++] = bottom; points[bottom] = new ContourPoint(x + 0.5 + (level - bottomLeft) / (bottomRight - bottomLeft), y + 1.5); }
+                    if ((topLeft > level) != (bottomLeft > level))
+                    { left = 2 * index + 1; crossings[crossingCount++] = left; points[left] = new ContourPoint(x + 0.5, y + 0.5 + (level - topLeft) / (bottomLeft - topLeft)); }
+                    // A cell has 0, 2 or 4 crossings, which crossings holds in top, right, bottom,
                     // left order.
-                    if (parts == 2) Link(links, case_[0], case_[1]);
+                    if (crossingCount == 2) Link(links, crossings[0], crossings[1]);
                     // Saddle case: if the top-left corner is on the same side as the cell average,
                     // its diagonal is connected. Top then joins right and bottom joins left,
                     // cutting off the other two corners; otherwise top joins left and bottom joins
                     // right.
-                    if (parts == 4)
+                    if (crossingCount == 4)
                     {
-                        caseValue = above2 > level == (above2 + right2 + below2 + left2) / 4 > level;
-                        Link(links, case_[0], case_[caseValue ? 1 : 3]);
-                        Link(links, case_[2], case_[caseValue ? 3 : 1]);
+                        joinTopRight = topLeft > level == (topLeft + topRight + bottomRight + bottomLeft) / 4 > level;
+                        Link(links, crossings[0], crossings[joinTopRight ? 1 : 3]);
+                        Link(links, crossings[2], crossings[joinTopRight ? 3 : 1]);
                     }
                 }
             var used = new HashSet<int>();

@@ -124,11 +124,11 @@ namespace BraveLix {
             // y pointing down, so the tip lands near (cx + 3.5, cy + 6.06).
             double angle = (150 + 270) * Math.PI / 180;
             PointF tip = new PointF(cx + 7 * (float)Math.Cos(angle), cy + 7 * (float)Math.Sin(angle));
-            // perp is the arc's direction of travel at its end and tangent points outward from the
+            // travel is the arc's direction at its end and outward points away from the
             // centre; each barb steps 3.5 back along the arc and 3 inward or outward.
-            PointF perp = new PointF(-(float)Math.Sin(angle), (float)Math.Cos(angle));
-            PointF tangent = new PointF((float)Math.Cos(angle), (float)Math.Sin(angle));
-            g.DrawLines(p, new PointF[] { new PointF(tip.X - 3.5f * perp.X + 3 * tangent.X, tip.Y - 3.5f * perp.Y + 3 * tangent.Y), tip, new PointF(tip.X - 3.5f * perp.X - 3 * tangent.X, tip.Y - 3.5f * perp.Y - 3 * tangent.Y) });
+            PointF travel = new PointF(-(float)Math.Sin(angle), (float)Math.Cos(angle));
+            PointF outward = new PointF((float)Math.Cos(angle), (float)Math.Sin(angle));
+            g.DrawLines(p, new PointF[] { new PointF(tip.X - 3.5f * travel.X + 3 * outward.X, tip.Y - 3.5f * travel.Y + 3 * outward.Y), tip, new PointF(tip.X - 3.5f * travel.X - 3 * outward.X, tip.Y - 3.5f * travel.Y - 3 * outward.Y) });
             g.FillRectangle(brush, cx - 2, cy - 2, 4, 4);
             g.Restore(rstate); break;
           case ToolGlyph.ScaleDown: case ToolGlyph.ScaleUp:

@@ -174,9 +174,9 @@ namespace BraveLix {
             }
             var closed = this.Offset(bridge).Offset(-bridge); // MorphologyClose
             var seen = new bool[this.Data.Length];
-            var ia = bridge + 1;
-            // Candidate budget: bridge 1 gives ia 2 and area 4, and bridge 2 gives ia 3 and area
-            // 12. A hole is filled only when the cells it would also take stay within this count.
+            var reach = bridge + 1;
+            // Candidate budget: bridge 1 gives reach 2 and area 4, and bridge 2 gives reach 3 and
+            // area 12. A hole is filled only when the cells it would also take stay within this count.
             var area = 2 * bridge * (bridge + 1);
             var add = new List<int>();
             for (var i = 0; i < this.Data.Length; i++) {
@@ -211,8 +211,8 @@ namespace BraveLix {
                 }
                 var cellSet = new HashSet<int>(cells);
                 var candidates = new List<int>();
-                for (var y = Math.Max(0, miny - ia); y <= Math.Min(this.H - 1, maxy + ia); y++) {
-                    for (var x = Math.Max(0, minx - ia); x <= Math.Min(this.W - 1, maxx + ia); x++) {
+                for (var y = Math.Max(0, miny - reach); y <= Math.Min(this.H - 1, maxy + reach); y++) {
+                    for (var x = Math.Max(0, minx - reach); x <= Math.Min(this.W - 1, maxx + reach); x++) {
                         var idx = y * this.W + x;
                         // Candidates are cells still empty here that the closing filled, meaning
                         // the gap that separates the hole from the outside.
@@ -220,12 +220,12 @@ namespace BraveLix {
                             continue;
                         }
                         var near = false;
-                        for (var dy = -ia; dy <= ia && !near; dy++) {
-                            for (var dx = -ia; dx <= ia; dx++) {
+                        for (var dy = -reach; dy <= reach && !near; dy++) {
+                            for (var dx = -reach; dx <= reach; dx++) {
                                 // The x range test rejects offsets that would wrap into the
                                 // neighbouring row. An offset above or below the frame gives an
                                 // index outside cellSet, so no y test is needed.
-                                if (dx * dx + dy * dy <= ia * ia && cellSet.Contains((y + dy) * this.W + (x + dx)) && x + dx >= 0 && x + dx < this.W) {
+                                if (dx * dx + dy * dy <= reach * reach && cellSet.Contains((y + dy) * this.W + (x + dx)) && x + dx >= 0 && x + dx < this.W) {
                                     near = true;
                                     break;
                                 }

@@ -69,16 +69,16 @@ namespace BraveLix
             var output = new List<Solid>();
             // Regions go largest first, and numbering counts only cutters produced, so skipped
             // regions leave no gap.
-            foreach (var colorIndex in colorGroups.OrderByDescending(c => c.Count))
+            foreach (var region in colorGroups.OrderByDescending(c => c.Count))
             {
-                double regionSize = (colorIndex.Max(i => i % w) - colorIndex.Min(i => i % w) + 1) * pixel;
+                double regionSize = (region.Max(i => i % w) - region.Min(i => i % w) + 1) * pixel;
                 // Regions narrower than 2 units produce no cutter.
                 if (regionSize < 2) continue;
                 var mask = new Mask(w, h);
-                foreach (int i in colorIndex) mask.Data[i] = true;
+                foreach (int i in region) mask.Data[i] = true;
                 var cutter = Solid.Generate(mask, regionSize, baseHeight, height, wall, false, false,
                     false, 20, 28, 0, 1, 1, 4, 0.3, 0, 0, .45, false, 0, 0, smooth, options, 0, 0)[0];
-                cutter.Name = "cortador-" + (output.Count + 1).ToString("00") + "-" + quantized[colorIndex[0]].ToString("X6");
+                cutter.Name = "cortador-" + (output.Count + 1).ToString("00") + "-" + quantized[region[0]].ToString("X6");
                 output.Add(cutter);
             }
             if (output.Count == 0) throw new InvalidOperationException("Aumente a largura para gerar cortadores com pelo menos 2 mm.");

@@ -119,9 +119,9 @@ namespace BraveLix
                         // Dark fills too wide for the closing are kept if they sit near the Otsu
                         // level and under 43% of the bright percentile. This applies only when the
                         // 2nd and 94th percentiles are at least 22 levels apart.
-                        bool solidWhite = high - low >= 22 &&
+                        bool solidDark = high - low >= 22 &&
                             value <= Math.Min(high * 0.43, threshold + 8 + sensitivityValue * 13);
-                        selected = glowStroke || solidWhite;
+                        selected = glowStroke || solidDark;
                     }
                     mask.Data[index] = selected != invert;
                 }
@@ -152,10 +152,10 @@ namespace BraveLix
                     int limit = Math.Min(end - 1, center + radius);
                     while (pointer <= limit)
                     {
-                        byte favorite = source[baseIndex + pointer * step];
+                        byte incoming = source[baseIndex + pointer * step];
                         while (count > front && (maximum ?
-                            source[baseIndex + deque[count - 1] * step] <= favorite :
-                            source[baseIndex + deque[count - 1] * step] >= favorite)) count--;
+                            source[baseIndex + deque[count - 1] * step] <= incoming :
+                            source[baseIndex + deque[count - 1] * step] >= incoming)) count--;
                         deque[count++] = pointer++;
                     }
                     while (deque[front] < center - radius) front++;

@@ -355,9 +355,9 @@ namespace BraveLix
     internal sealed class TimelineView : Control
     {
         /// <summary>
-        /// Left edge of each 15 px dot. The axis runs at Left0 + 7, near the dot's center.
+        /// Left edge of each 15 px dot. The axis runs at DotLeft + 7, near the dot's center.
         /// </summary>
-        const int Left0 = 26;    // eixo do ponto da linha do tempo
+        const int DotLeft = 26;    // eixo do ponto da linha do tempo
         const int TextX = 62;    // início do texto
         /// <summary>
         /// Used as top and bottom margin, gap after each entry and right margin.
@@ -422,13 +422,13 @@ namespace BraveLix
                 // center. Height - Pad - EntryHeight(last) is the last entry's top, and +10
                 // reaches its dot (drawn at y + 3, 15 tall). With one entry, both ends are 32. The
                 // entries array must not be empty.
-                g.DrawLine(line, Left0 + 7, 32, Left0 + 7, Math.Max(32, Height - Pad - EntryHeight(entries[entries.Length - 1]) + 10));
+                g.DrawLine(line, DotLeft + 7, 32, DotLeft + 7, Math.Max(32, Height - Pad - EntryHeight(entries[entries.Length - 1]) + 10));
             }
             foreach (ReleaseHistory.Entry entry in entries)
             {
                 // Text match against CurrentText. Only an exact string match is highlighted.
                 bool installed = entry.Version == Updater.CurrentText;
-                RectangleF dot = new RectangleF(Left0, y + 3, 15, 15);
+                RectangleF dot = new RectangleF(DotLeft, y + 3, 15, 15);
                 using (SolidBrush fill = new SolidBrush(installed ? StarTheme.Accent : StarTheme.Surface))
                 {
                     g.FillEllipse(fill, dot);

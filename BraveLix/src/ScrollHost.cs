@@ -35,10 +35,10 @@ internal sealed class ScrollHost : Panel, IMessageFilter
     {
         // A ref parameter can't be captured by an anonymous method. A copy runs inside the freeze,
         // and its Result is passed back.
-        if (m.Msg == WM_VSCROLL && IsHandleCreated) { Message copy = m; Frozen(delegate { hr(ref copy); }); m.Result = copy.Result; return; }
+        if (m.Msg == WM_VSCROLL && IsHandleCreated) { Message copy = m; Frozen(delegate { BaseWndProc(ref copy); }); m.Result = copy.Result; return; }
         base.WndProc(ref m);
     }
-    private void hr(ref Message a) { base.WndProc(ref a); }
+    private void BaseWndProc(ref Message message) { base.WndProc(ref message); }
     private readonly List<Control> wheelOwners = new List<Control>();
     public ScrollHost()
     {

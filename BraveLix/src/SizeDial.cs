@@ -85,10 +85,10 @@ namespace BraveLix {
 			Color backColor = Parent == null ? StarTheme.Surface : Parent.BackColor;
 			g.Clear(backColor);
 			g.SmoothingMode = SmoothingMode.AntiAlias;
-			Color without = Enabled ? StarTheme.Text : StarTheme.Blend(backColor, StarTheme.Muted, 0.45);
+			Color ink = Enabled ? StarTheme.Text : StarTheme.Blend(backColor, StarTheme.Muted, 0.45);
 			using (GraphicsPath body = StarTheme.Round(new RectangleF(0.5f, 0.5f, Width - 1f, 22), 5))
 			using (var bodyBrush = new SolidBrush(StarTheme.Input)) g.FillPath(bodyBrush, body);
-			TextRenderer.DrawText(g, value + " px", StarTheme.Small, new Rectangle(0, 0, Width, 23), without,
+			TextRenderer.DrawText(g, value + " px", StarTheme.Small, new Rectangle(0, 0, Width, 23), ink,
 				TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
 			for (int part = 0; part < 2; part++) {
 				// Buttons start at y = 25.5, just below the 24 px line Part uses to tell them from
@@ -98,7 +98,7 @@ namespace BraveLix {
 				using (GraphicsPath path = StarTheme.Round(button, 5))
 				using (var fill = new SolidBrush(active ? StarTheme.Button : StarTheme.Blend(backColor, StarTheme.Button, .55)))
 					g.FillPath(fill, path);
-				using (var mark = new Pen(without, 1.6f) { StartCap = LineCap.Round, EndCap = LineCap.Round }) {
+				using (var mark = new Pen(ink, 1.6f) { StartCap = LineCap.Round, EndCap = LineCap.Round }) {
 					float x = button.X + button.Width / 2, y = button.Y + button.Height / 2;
 					g.DrawLine(mark, x - 4, y, x + 4, y);
 					if (part == 1) g.DrawLine(mark, x, y - 4, x, y + 4);

@@ -382,11 +382,11 @@ namespace BraveLix
                 if (headHeight == 0) return Math.Max(result, stem);
                 // The head starts 1.1 cells below the stem top to overlap it. Style 2 pinches it
                 // to 58% at both ends.
-                double lift2 = Math.Max(0, Math.Min(1, (z - (plateLayers + stemHeight - 1.1)) / (headHeight + 1.1)));
-                double shape2 = options.Style == 2 ? 0.58 + 0.42 * Math.Sin(Math.PI * lift2) : 1;
+                double headProgress = Math.Max(0, Math.Min(1, (z - (plateLayers + stemHeight - 1.1)) / (headHeight + 1.1)));
+                double pinch = options.Style == 2 ? 0.58 + 0.42 * Math.Sin(Math.PI * headProgress) : 1;
                 // An approximate distance to the ellipse edge, exact only when gripX equals gripY.
                 double grip = (1 - Math.Sqrt(dx * dx / (gripX * gripX) + dy * dy / (gripY * gripY))) * Math.Min(gripX, gripY);
-                double head = Math.Min(grip - (1 - shape2) * Math.Min(gripX, gripY), Math.Min(z - (plateLayers + stemHeight - 1.1), ejector.D - relief - lift - z));
+                double head = Math.Min(grip - (1 - pinch) * Math.Min(gripX, gripY), Math.Min(z - (plateLayers + stemHeight - 1.1), ejector.D - relief - lift - z));
                 return Math.Max(Math.Max(result, stem), head);
             };
             cutter.needsCutSamples = ejector.needsCutSamples = true;

@@ -195,7 +195,7 @@ namespace BraveLix
             }
             dirty = true; revision++; ScheduleProjectSave();
             Say("Ajustes aplicados aos " + stampTiles.Count + " carimbos. Cada imagem e seus retoques foram preservados.");
-            if (started) Generate(true);
+            if (started) GenerateStampMosaic(true);
         }
 
         static Mesh StampPlacement(Mesh raw, ModelPose pose, double angle)
@@ -614,9 +614,9 @@ namespace BraveLix
             ReleaseHistory.ShowTimeline(this);
         }
 
-        void RunPendingAction(object s, EventArgs e)
+        void CheckUpdatesClick(object s, EventArgs e)
         {
-            if (jm != null) jm();
+            if (checkUpdatesRequested != null) checkUpdatesRequested();
         }
 
         void ArtworkDragEnter(object s, DragEventArgs e)
@@ -702,9 +702,9 @@ namespace BraveLix
         void UpdateEjectorControls()
         {
             // Style 5 disables the grip, stem and position controls.
-            var curve = ejectStyle.SelectedIndex != 5;
-            ejectGripWidth.Enabled = ejectGripHeight.Enabled = curve && ejectStyle.SelectedIndex > 0;
-            ejectStemHeight.Enabled = ejectStemWidth.Enabled = ejectX.Enabled = ejectY.Enabled = curve;
+            var hasStem = ejectStyle.SelectedIndex != 5;
+            ejectGripWidth.Enabled = ejectGripHeight.Enabled = hasStem && ejectStyle.SelectedIndex > 0;
+            ejectStemHeight.Enabled = ejectStemWidth.Enabled = ejectX.Enabled = ejectY.Enabled = hasStem;
         }
 
         void EjectorStyleChanged(object s, EventArgs e)

@@ -129,7 +129,7 @@ namespace BraveLix
             textTimer = new Timer { Interval = 400 }; textTimer.Tick += FireText;
             liveTimer = new Timer { Interval = 800 }; liveTimer.Tick += FireLive;
             historyTimer = new Timer { Interval = 600 }; historyTimer.Tick += StrokeFinished;
-            projectSaveTimer = new Timer { Interval = 1500 }; projectSaveTimer.Tick += Save;
+            projectSaveTimer = new Timer { Interval = 1500 }; projectSaveTimer.Tick += AutoSave;
 
             // --- Coluna de ferramentas ao lado do desenho ---------------------------------
             var toolColumn = new FlowLayoutPanel { Width = 68, Dock = DockStyle.Left, WrapContents = true, Padding = new Padding(2, 4, 0, 0), Margin = Padding.Empty, BackColor = Panel };
@@ -360,7 +360,7 @@ namespace BraveLix
             }
             var releases = new StarButton(false) { Text = "Versão " + Updater.CurrentText, Quiet = true, Margin = new Padding(0, 2, 8, 2) };
             releases.Click += ShowReleaseHistory;
-            checkUpdates.Click += RunPendingAction;
+            checkUpdates.Click += CheckUpdatesClick;
             var footer = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, BackColor = StarTheme.Surface, Padding = new Padding(12, 0, 8, 0), Margin = Padding.Empty };
             footer.Controls.AddRange(new Control[] { status, updateInfo, checkUpdates, releases });
             var bodyCell = new Panel { Dock = DockStyle.Fill, Margin = Padding.Empty };
@@ -374,7 +374,7 @@ namespace BraveLix
             Controls.Add(workspace); Controls.Add(home);
 
             // --- Eventos ----------------------------------------------------------------------
-            Load += MaximizeOnLoad; FormClosing += AfterSave; Resize += WorkspaceResized;
+            Load += MaximizeOnLoad; FormClosing += SaveBeforeClosing; Resize += WorkspaceResized;
             scroller.Resize += WorkspaceResized; workspaceTitleRow.SizeChanged += WorkspaceLayoutChanged;
             home.Create += Create; home.OpenProject += Open; home.DeleteProject += Delete;
             converter.SettingsChanged += SettingChanged;

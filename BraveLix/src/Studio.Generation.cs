@@ -23,7 +23,7 @@ namespace BraveLix
             EnsureUiContext();
             if (generating) { if (manual) queued = true; return; }
             autoApply = false;
-            if (StampBatch) { Generate(manual); return; }
+            if (StampBatch) { GenerateStampMosaic(manual); return; }
             FlushEditor();
             // Lettering reads form fields; the other kinds use the edited image.
             bool sign = kind.SelectedIndex == 2;

@@ -175,15 +175,15 @@ internal sealed partial class Studio : Form {
     if (InvokeRequired) BeginInvoke((Action)delegate { Say(s); });
     else Say(s);
   }
-  Action jm;
+  Action checkUpdatesRequested;
   public event Action CheckUpdatesRequested {
-    add { jm += value; }
-    remove { jm -= value; }
+    add { checkUpdatesRequested += value; }
+    remove { checkUpdatesRequested -= value; }
   }
 
   public void RequestUpdateCheck() {
     // Nothing happens when no handler is subscribed.
-    if (jm != null) jm();
+    if (checkUpdatesRequested != null) checkUpdatesRequested();
   }
 
   public void ShowUpdateState(string text, bool busy) {

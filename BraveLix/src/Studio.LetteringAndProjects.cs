@@ -303,7 +303,7 @@ namespace BraveLix
         void AddSignObject()
         {
             LetteringSettings settings = ReadLettering();
-            SignObject neu = new SignObject { Shape = Math.Max(0, signObjectShape.SelectedIndex),
+            SignObject added = new SignObject { Shape = Math.Max(0, signObjectShape.SelectedIndex),
                 Size = (double)signObjectSize.Value, Color = signPalette.Selected,
                 X = settings.InitialX, Y = settings.InitialY + settings.Height * 0.3 };
             // Look for a random spot in the upper part of the initial that fully holds
@@ -312,7 +312,7 @@ namespace BraveLix
                 using (LetteringArt art = new LetteringArt(settings)) {
                 RectangleF bounds = art.Initial.GetBounds();
                 // The object is treated as a circle of radius 0.42 × size.
-                double halfWidth = neu.Size * 0.42;
+                double halfWidth = added.Size * 0.42;
                 PointF? placed = null, fallback = null;
                 for (int attempt = 0; attempt < 400 && !placed.HasValue; attempt++)
                 {
@@ -349,9 +349,9 @@ namespace BraveLix
                 if (final.HasValue)
                 {
                     // Visible 2D point -> internal model coordinates used by rendering.
-                    neu.X = final.Value.X;
+                    added.X = final.Value.X;
                     // GDI Y grows downward; the model's Y grows upward.
-                    neu.Y = -final.Value.Y;
+                    added.Y = -final.Value.Y;
                 }
                 else Say("Não achei espaço inteiro no alto da inicial; o objeto ficou no topo. Arraste-o para outro lugar.");
                 }
@@ -362,13 +362,13 @@ namespace BraveLix
             }
             CommitHistory();
             List<SignObject> objects = SignObject.Parse(signObjectsSetting.Text);
-            objects.Add(neu);
+            objects.Add(added);
             signObjectsSetting.Text = SignObject.Format(objects);
             // Canvas parts 0 and 1 are the initial and name, so the new object at index Count-1 is
             // part Count+1.
             letteringCanvas.SelectedPart = objects.Count + 1;
             CommitHistory();
-            Say(SignObject.Shapes[neu.Shape] + " adicionado no alto da inicial. Arraste para reposicionar e clique em Aplicar.");
+            Say(SignObject.Shapes[added.Shape] + " adicionado no alto da inicial. Arraste para reposicionar e clique em Aplicar.");
         }
 
         void RemoveSignObject()

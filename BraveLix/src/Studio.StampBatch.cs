@@ -21,7 +21,7 @@ namespace BraveLix
         /// Builds a mesh for every stamp tile that has none yet, then applies the results only if
         /// nothing was edited while the background build ran.
         /// </summary>
-        private async void Generate(bool manual)
+        private async void GenerateStampMosaic(bool manual)
         {
             EnsureUiContext();
 
@@ -275,7 +275,7 @@ namespace BraveLix
                               + " --load-filaments " + Quote(filamentPath)
                               + " --outputdir " + Quote(folder)
                               + " --export-3mf bravelix.gcode.3mf " + parts;
-                using (var process2 = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(executable, arguments)
+                using (var slicer = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(executable, arguments)
                 {
                     WorkingDirectory = root, UseShellExecute = false, CreateNoWindow = true,
                     WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden
@@ -283,9 +283,9 @@ namespace BraveLix
                 {
                     // 300000 ms is a five-minute limit. The process is killed before the error is
                     // thrown.
-                    if (!process2.WaitForExit(300000)) { process2.Kill(); throw new InvalidOperationException("O Bambu Studio excedeu o tempo de fatiamento. Abra o STL no Bambu Studio para tentar novamente."); }
-                    if (process2.ExitCode != 0 || !File.Exists(sliced))
-                        throw new InvalidOperationException("O Bambu Studio não concluiu o fatiamento (código " + process2.ExitCode + "). Confira se todas as peças cabem na mesa.");
+                    if (!slicer.WaitForExit(300000)) { slicer.Kill(); throw new InvalidOperationException("O Bambu Studio excedeu o tempo de fatiamento. Abra o STL no Bambu Studio para tentar novamente."); }
+                    if (slicer.ExitCode != 0 || !File.Exists(sliced))
+                        throw new InvalidOperationException("O Bambu Studio não concluiu o fatiamento (código " + slicer.ExitCode + "). Confira se todas as peças cabem na mesa.");
                 }
                 // A zero exit code alone is not accepted; the project must hold a non-empty .gcode
                 // entry.

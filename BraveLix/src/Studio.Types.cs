@@ -120,7 +120,7 @@ namespace BraveLix {
             if (!generating && dirty && WantsAutoGeneration) GenerateModel(false);
         }
 
-        void AfterSave(object s, FormClosingEventArgs e) {
+        void SaveBeforeClosing(object s, FormClosingEventArgs e) {
             // Runs before the project check so settings are saved even with no project open.
             converter.FlushConfig();
             if (activeProject == null) return;
@@ -144,7 +144,7 @@ namespace BraveLix {
         void StrokeFinished(object s, EventArgs e) { CommitHistory(); }
         void SettingChanged(object s, EventArgs e) { ScheduleProjectSave(); }
 
-        void Save(object s, EventArgs e) {
+        void AutoSave(object s, EventArgs e) {
             try { SaveActiveProject(false); }
             catch (Exception error) { Say("Falha ao salvar o projeto. " + error.Message); }
         }
