@@ -265,15 +265,13 @@ namespace BraveLix
         {
             var boundary = new List<Segment>();
             const double sampleOffset = 0.022;
-            foreach (var segmentValue in edges)
+            foreach (var segment in edges)
             {
-                var segment = segmentValue;
                 double dx = segment.B.X - segment.A.X, dy = segment.B.Y - segment.A.Y;
                 double length = Math.Sqrt(dx * dx + dy * dy);
                 var cuts = new List<double> { 0, 1 };
-                foreach (var otherValue in edges)
+                foreach (var other in edges)
                 {
-                    var other = otherValue;
                     if (Math.Max(segment.A.X, segment.B.X) < Math.Min(other.A.X, other.B.X) ||
                         Math.Max(other.A.X, other.B.X) < Math.Min(segment.A.X, segment.B.X) ||
                         Math.Max(segment.A.Y, segment.B.Y) < Math.Min(other.A.Y, other.B.Y) ||
@@ -314,9 +312,8 @@ namespace BraveLix
         private static bool Inside(List<Segment> edges, double x, double y)
         {
             int winding = 0;
-            foreach (var value in edges)
+            foreach (var e in edges)
             {
-                var e = value;
                 if (e.A.Y <= y == e.B.Y <= y) continue;
                 double atX = e.A.X + (y - e.A.Y) * (e.B.X - e.A.X) / (e.B.Y - e.A.Y);
                 if (atX > x) winding += e.B.Y > e.A.Y ? 1 : -1;

@@ -18,11 +18,11 @@ namespace BraveLix
         /// The handlers are kept in fields so this class can invoke them directly. A null field
         /// means no subscribers, and the action is skipped.
         /// </summary>
-        public event Action<int> Create { add { createHandlers = (Action<int>)Delegate.Combine(createHandlers, value); } remove { createHandlers = (Action<int>)Delegate.Remove(createHandlers, value); } }
+        public event Action<int> Create { add { createHandlers += value; } remove { createHandlers -= value; } }
         private Action<string> openHandlers;
-        public event Action<string> OpenProject { add { openHandlers = (Action<string>)Delegate.Combine(openHandlers, value); } remove { openHandlers = (Action<string>)Delegate.Remove(openHandlers, value); } }
+        public event Action<string> OpenProject { add { openHandlers += value; } remove { openHandlers -= value; } }
         private Action<string> deleteHandlers;
-        public event Action<string> DeleteProject { add { deleteHandlers = (Action<string>)Delegate.Combine(deleteHandlers, value); } remove { deleteHandlers = (Action<string>)Delegate.Remove(deleteHandlers, value); } }
+        public event Action<string> DeleteProject { add { deleteHandlers += value; } remove { deleteHandlers -= value; } }
         private readonly ScrollHost scroller;
         private TableLayoutPanel page;
         private static readonly Color Surface = StarTheme.Surface;

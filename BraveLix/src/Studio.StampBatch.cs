@@ -27,7 +27,6 @@ namespace BraveLix
 
             FlushEditor();
             SaveStampEditor();
-            var strictStamps = manual;
             // The controls are loaded with each tile's settings in turn to read that tile's
             // inputs, so the on-screen values are captured here and put back in the finally block.
             var displayed = CaptureControls();
@@ -57,12 +56,11 @@ namespace BraveLix
             // dirty goes back to false only after a result has been applied, so a failed or
             // discarded build leaves it set.
             generating = started = true; dirty = true;
-            Progress<Tuple<int, string>> reporter = null;
             var dialog = new GenerationProgress("Gerando mosaico de carimbos");
             if (manual) dialog.Show(this);
             // The Progress is created on the UI thread, so its callback runs there. Reports can
             // still arrive after the dialog is disposed, hence the check.
-            reporter = new Progress<Tuple<int, string>>(step =>
+            var reporter = new Progress<Tuple<int, string>>(step =>
             {
                 if (!dialog.IsDisposed) dialog.Step(step.Item1, step.Item2);
             });
@@ -81,7 +79,7 @@ namespace BraveLix
                 solids = targets.Select(tile => tile.Solid).ToList();
                 meshes = targets.Select(tile => tile.Mesh).ToList();
                 dirty = false;
-                if (strictStamps) stampFocus = -1;
+                if (manual) stampFocus = -1;
                 SetParts(stampFocus + 1); RefreshStampChrome(); viewer.ResetView(); ScheduleProjectSave();
                 Say(targets.Length + " carimbos gerados. Clique em um carimbo para editar.");
             }
@@ -101,7 +99,7 @@ namespace BraveLix
                 dialog.Dispose();
             }
             // The overview opens only after a manual build whose result was actually applied.
-            if (!IsDisposed && strictStamps && revision == issued && !dirty) ShowStampOverview();
+            if (!IsDisposed && manual && revision == issued && !dirty) ShowStampOverview();
         }
 
         /// <summary>
