@@ -30,9 +30,9 @@ namespace BraveLix {
         public ColorGrid() {
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint
                      | ControlStyles.OptimizedDoubleBuffer, true);
-            // 19 is Cell + Gap. Rows use integer division, so Palette.Length must stay a multiple
-            // of Columns or the last partial row is cut off.
-            Size = new Size(Columns * 19 + Gap, (Palette.Length / Columns) * 19 + Gap);
+            // Rows use integer division, so Palette.Length must stay a multiple of Columns or the
+            // last partial row is cut off.
+            Size = new Size(Columns * (Cell + Gap) + Gap, (Palette.Length / Columns) * (Cell + Gap) + Gap);
             Cursor = Cursors.Hand;
             Margin = new Padding(0, 3, 10, 0);
         }

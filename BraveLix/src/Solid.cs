@@ -132,7 +132,7 @@ namespace BraveLix
             int floorCells = Math.Max(2, (int)Math.Round(floor / step)), depthCells = Math.Max(2, (int)Math.Round(depth / step)), total = floorCells + depthCells;
             // Draft applies to profile 1 only and is clamped to 0–25 degrees. It is stored as a
             // tangent: cells of sideways shift per cell of height.
-            double draft = options.Profile == 1 ? Math.Tan(Math.Max(0, Math.Min(25, options.DraftAngle)) * Math.PI / 180) : 0;
+            double draft = options.Profile == MoldOptions.Draft ? Math.Tan(Math.Max(0, Math.Min(25, options.DraftAngle)) * Math.PI / 180) : 0;
             ContourDistance detail = null;
             // Capped one cell short of the cavity depth, so a detail never takes the whole depth.
             double detailCells = options.DetailDepth > 0 ? Math.Min(options.DetailDepth / step, depthCells - 1) : 0;
@@ -163,7 +163,7 @@ namespace BraveLix
                     // Profile 2 follows a quarter circle of the normalised inside distance: full
                     // depth at the deepest point, zero at the outline. Radius 0.5 gives sqrt(0.75)
                     // ≈ 0.87 of full depth.
-                    if (options.Profile == 2) { double radius = Math.Max(0, Math.Min(1, Mask.SampleField(silhouette, shape.W, shape.H, x, y) / deepest)); localDepth = depthCells * Math.Sqrt(1 - (1 - radius) * (1 - radius)); }
+                    if (options.Profile == MoldOptions.Dome) { double radius = Math.Max(0, Math.Min(1, Mask.SampleField(silhouette, shape.W, shape.H, x, y) / deepest)); localDepth = depthCells * Math.Sqrt(1 - (1 - radius) * (1 - radius)); }
                     if (detail != null) localDepth -= detailCells * Math.Max(0, Math.Min(1, detail.At(x, y) + 0.5));
                     double cavityDistance = Math.Min(value - height * draft, Math.Min(height + 1, localDepth - height));
                     double distance = Math.Max(Math.Max(baseDistance, moldDistance), cavityDistance);
@@ -180,7 +180,7 @@ namespace BraveLix
                 double value = contour.At(x, y);
                 double solidValue = Math.Min(value + wallCells, Math.Min(z, total - z));
                 double localFloor = floorCells;
-                if (options.Profile == 2)
+                if (options.Profile == MoldOptions.Dome)
                 {
                     double radius = Math.Max(0, Math.Min(1, Mask.SampleField(silhouette, shape.W, shape.H, x, y) / deepest));
                     localFloor = total - depthCells * Math.Sqrt(1 - (1 - radius) * (1 - radius));
@@ -281,7 +281,7 @@ namespace BraveLix
             }
             if (candidates.Count == 0) throw new InvalidOperationException("O contorno ficou estreito demais para o ejetor. Aumente o desenho ou reduza a folga.");
 
-            bool noHandle = options.Style == 5;
+            bool noHandle = options.Style == CutterOptions.NoHandle;
             // Stem radius shrinks to fit the widest spot with 0.34 cells spare. Below 0.55 cells
             // it is rejected.
             double usableRadius = Math.Min(stemRadius, candidates.Max(p => p.Item1) - 0.34);
@@ -546,9 +546,9 @@ namespace BraveLix
                     case 9: return gripRadius * (0.63 + 0.37 * Math.Exp(-Math.Pow((t - 0.76) * 8, 2)));
                     case 10: return gripRadius * (0.67 + 0.33 * Math.Max(0, 1 - 3 * t));
                     case 11: return gripRadius * (0.67 + 0.33 * Math.Max(0, 3 * t - 2));
-                    case 12: return gripRadius * (0.78 + 0.10 * Math.Cos(18.84955592153876 * t));
+                    case 12: return gripRadius * (0.78 + 0.10 * Math.Cos(6 * Math.PI * t));
                     case 13: return gripRadius * (0.57 + 0.43 * Math.Max(0, 1 - Math.Abs((t - 0.45) * 2.8)));
-                    case 14:
+                    case ReferenceHandle:
                         {
                             double flat = gripRadius * 0.64, grow = 1 - SmoothStep(Math.Max(0, Math.Min(1, (t - 0.055) / 0.2))), spread = Math.Pow(Math.Max(0, (t - 0.31) / 0.69), 2.2);
                             return Math.Max(flat + (gripRadius - flat) * grow + Math.Max(0, radius - bevel - flat) * spread, radius - bevel - (1 - t) * grip);

@@ -10,7 +10,7 @@ namespace BraveLix {
   internal static class StampSheet {
     internal const int Limit = 30;
     internal static Rectangle[] Find(byte[] pixels, int w, int h) {
-      var ink = PhotoConversion.Convert(pixels, w, h, 14, 1, 50, 140, false);
+      var ink = PhotoConversion.Convert(pixels, w, h, 14, PhotoConversion.Artwork, 50, 140, false);
       var seen = new bool[pixels.Length];
       var comps = new List<Tuple<Rectangle, int>>();
       for (int start = 0; start < seen.Length; start++) {

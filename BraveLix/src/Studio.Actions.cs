@@ -44,7 +44,7 @@ namespace BraveLix
             var settings = CaptureControls();
             var rects = detect ? StampSheet.Find(source, w, h) : new Rectangle[0];
             // The same limit of 30 is enforced when a saved mosaic is restored.
-            if (rects.Length > 30) throw new InvalidOperationException("A folha tem mais de 30 desenhos. Divida a imagem em folhas menores.");
+            if (rects.Length > StampSheet.Limit) throw new InvalidOperationException("A folha tem mais de 30 desenhos. Divida a imagem em folhas menores.");
             // With no detected drawings the whole image becomes one tile with an all-zero edit
             // layer of the same length.
             if (rects.Length == 0) return new List<StampTile> { new StampTile { Name = name, Width = w, Height = h, Pixels = source, Edits = new sbyte[source.Length], Settings = settings } };
@@ -92,7 +92,7 @@ namespace BraveLix
         {
             // The overview is shown only in batch mode with no tile focused. A focused tile shows
             // the single-stamp editor.
-            bool overview = StampBatch && stampFocus < 0, lettering = kind.SelectedIndex == 2, hasFocus = StampBatch && stampFocus >= 0;
+            bool overview = StampBatch && stampFocus < 0, lettering = kind.SelectedIndex == LetteringMode, hasFocus = StampBatch && stampFocus >= 0;
             stampMosaic.Visible = overview;
             if (overview) stampMosaic.BringToFront();
             if (!lettering) artwork.Visible = !overview;
@@ -240,7 +240,7 @@ namespace BraveLix
             // Only stamp projects (kind 0) with at least two tiles restore as a mosaic, which
             // matches StampBatch.
             if (doc.Kind != 0 || doc.StampTiles == null || doc.StampTiles.Length < 2) return;
-            if (doc.StampTiles.Length > 30) throw new InvalidOperationException("O mosaico salvo excede 30 imagens.");
+            if (doc.StampTiles.Length > StampSheet.Limit) throw new InvalidOperationException("O mosaico salvo excede 30 imagens.");
             foreach (var stored in doc.StampTiles)
             {
                 // Tile sides must be between 28 and 448 pixels, and the settings must be present.
@@ -477,7 +477,7 @@ namespace BraveLix
 
         void UpdateMoldControls()
         {
-            moldDraft.Enabled = moldProfile.SelectedIndex == 1;
+            moldDraft.Enabled = moldProfile.SelectedIndex == MoldOptions.Draft;
             moldWickDiameter.Enabled = moldWickX.Enabled = moldWickY.Enabled = moldWick.Checked;
             moldGap.Enabled = moldCover.Enabled = moldType.SelectedIndex == 1;
         }
@@ -691,7 +691,7 @@ namespace BraveLix
         {
             if (loading || syncingNameMovement) return;
             RefreshLettering();
-            if (kind.SelectedIndex == 2) MarkDirty();
+            if (kind.SelectedIndex == LetteringMode) MarkDirty();
         }
 
         void EjectorValueChanged(object s, EventArgs e)
@@ -702,7 +702,7 @@ namespace BraveLix
         void UpdateEjectorControls()
         {
             // Style 5 disables the grip, stem and position controls.
-            var hasStem = ejectStyle.SelectedIndex != 5;
+            var hasStem = ejectStyle.SelectedIndex != CutterOptions.NoHandle;
             ejectGripWidth.Enabled = ejectGripHeight.Enabled = hasStem && ejectStyle.SelectedIndex > 0;
             ejectStemHeight.Enabled = ejectStemWidth.Enabled = ejectX.Enabled = ejectY.Enabled = hasStem;
         }
@@ -710,7 +710,7 @@ namespace BraveLix
         void EjectorStyleChanged(object s, EventArgs e)
         {
             // For style 5 the body spans the full base plus detail height.
-            if (!loading && ejectStyle.SelectedIndex == 5) SetRange(ejectBody, (double)(baseHeight.Value + detail.Value));
+            if (!loading && ejectStyle.SelectedIndex == CutterOptions.NoHandle) SetRange(ejectBody, (double)(baseHeight.Value + detail.Value));
         }
     }
 }

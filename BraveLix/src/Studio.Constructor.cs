@@ -68,7 +68,7 @@ namespace BraveLix
             designWidthMm = Number(0, 300, 0, 1); designLengthMm = Number(0, 300, 0, 1);
             handleStyle = Pick("Ampulheta", "Cônico", "Ondulado", "Reto", "Cônico invertido", "Cintura", "Barril", "Cúpula", "Anel embaixo", "Anel em cima",
                 "Saia larga", "Topo largo", "Estriado", "Losango", "Padrão BraveLix");
-            handleStyle.SelectedIndex = 14;
+            handleStyle.SelectedIndex = Solid.ReferenceHandle;
             gripHeight = Number(3, 150, 21, 1); gripDiameter = Number(3, 150, 18, 1); handleJoin = Number(0, 100, 0); baseRound = Number(0, 5, 1, 1);
             footRim = Check("Borda no pegador", false);
 
@@ -84,7 +84,7 @@ namespace BraveLix
 
             // Forma.
             moldType = Pick("Forma rígida", "Caixa para silicone"); moldProfile = Pick("Reto", "Com ângulo de saída", "Abaulado");
-            moldProfile.SelectedIndex = 1;
+            moldProfile.SelectedIndex = MoldOptions.Draft;
             moldDraft = Number(0, 25, 3, 1); moldDetail = Number(0, 20, 2, 1); moldWick = Check("Furo do pavio", true);
             moldWickDiameter = Number(0.5m, 20, 2, 1); moldWickX = Number(-100, 100, 0, 1); moldWickY = Number(-100, 100, 0, 1);
             moldGap = Number(1, 60, 8, 1); moldCover = Number(0.5m, 60, 5, 1);
@@ -444,14 +444,14 @@ namespace BraveLix
             Action showKind = () =>
             {
                 int type = Math.Max(0, kind.SelectedIndex);
-                bool lettering = type == 2;
+                bool lettering = type == LetteringMode;
                 letteringCanvas.Visible = lettering;
                 if (lettering) { artwork.Visible = false; letteringCanvas.BringToFront(); }
                 foreach (var control in artworkTools) control.Visible = !lettering;
                 foreach (var page in kindPages.SelectMany(list => list).Distinct().Where(page => !kindPages[type].Contains(page)).ToList()) editorTabs.Remove(page);
                 for (int i = 0; i < kindPages[type].Length; i++) editorTabs.Insert(i, kindPages[type][i]);
                 if (kindPages[type].Length > 0 && !kindPages[type].Contains(editorTabs.SelectedTab)) editorTabs.SelectedTab = kindPages[type][0];
-                if (type != 0) stampEditorHint.Text = lettering ? "Arraste as peças para compor o letreiro." : type == 3 ? "Cada cor da ilustração vira um cortador." : "O traço escuro define o contorno.";
+                if (type != 0) stampEditorHint.Text = lettering ? "Arraste as peças para compor o letreiro." : type == ModularMode ? "Cada cor da ilustração vira um cortador." : "O traço escuro define o contorno.";
                 RefreshStampChrome();
                 if (!loading) UpdateMask();
             };

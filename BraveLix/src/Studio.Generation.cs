@@ -26,7 +26,7 @@ namespace BraveLix
             if (StampBatch) { GenerateStampMosaic(manual); return; }
             FlushEditor();
             // Lettering reads form fields; the other kinds use the edited image.
-            bool sign = kind.SelectedIndex == 2;
+            bool sign = kind.SelectedIndex == LetteringMode;
             LetteringSettings lettering = sign ? ReadLettering() : null;
             if (sign && (string.IsNullOrWhiteSpace(lettering.Name) || string.IsNullOrWhiteSpace(lettering.Initial)))
             {
@@ -37,7 +37,7 @@ namespace BraveLix
             liveTimer.Stop();
             // The revision is captured here so a result built from older inputs can be spotted and
             // discarded. The view is only reframed when nothing had been built before.
-            bool shouldFrame = meshes.Count == 0; int part = parts.SelectedIndex, revision = this.revision; bool illustration = kind.SelectedIndex == 3;
+            bool shouldFrame = meshes.Count == 0; int part = parts.SelectedIndex, revision = this.revision; bool illustration = kind.SelectedIndex == ModularMode;
             byte[] generationColors = imageColors; int width = imageW, height = imageH;
             if (illustration && generationColors == null) { Say("Importe uma ilustração colorida para gerar os cortadores."); return; } // cutters need a colour illustration
             // The mask and cut list are copied so edits made during the background build cannot
@@ -100,7 +100,7 @@ namespace BraveLix
                 if (source < 0) throw new InvalidOperationException("Selecione a peça ativa que deseja cortar.");
                 if (solids.Count >= 12) throw new InvalidOperationException("Este projeto já tem 12 peças. Exporte as peças atuais.");
                 var original = solids[source];
-                if (kind.SelectedIndex == 2 && original.Name == "nome") throw new InvalidOperationException("O nome do letreiro é uma peça única. Selecione a inicial para dividir.");
+                if (kind.SelectedIndex == LetteringMode && original.Name == "nome") throw new InvalidOperationException("O nome do letreiro é uma peça única. Selecione a inicial para dividir.");
                 var operation = new CutSetting(original.Name, axis.SelectedIndex == 0, (double)cutPosition.Value, pin.Checked, (double)pinDiameter.Value, (double)pinGap.Value);
                 // Setting generating makes GenerateModel queue instead of running alongside the
                 // cut.

@@ -280,7 +280,7 @@ internal sealed partial class Studio : Form {
   void LoadFiles(string[] files) {
     // With a single file, or any kind other than 0, only the first file is loaded.
     if (files.Length == 1 || kind.SelectedIndex != 0) { LoadFile(files[0]); return; }
-    if (files.Length > 30) throw new InvalidOperationException("Selecione até 30 imagens.");
+    if (files.Length > StampSheet.Limit) throw new InvalidOperationException("Selecione até 30 imagens.");
     var tiles = new List<StampTile>();
     foreach (var file in files) {
       using (var image = Image.FromFile(file)) {
@@ -289,7 +289,7 @@ internal sealed partial class Studio : Form {
       }
       // The tile count is checked after each file, so one sheet that splits into many drawings
       // stops the import early.
-      if (tiles.Count > 30)
+      if (tiles.Count > StampSheet.Limit)
         throw new InvalidOperationException("O conjunto ultrapassa 30 desenhos. Importe menos imagens.");
     }
     InstallStampTiles(tiles);
@@ -307,7 +307,7 @@ internal sealed partial class Studio : Form {
       using (var g = Graphics.FromImage(bitmap))
         using (var pen = new Pen(Color.Black, 12)) {
         g.Clear(Color.White); g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-        if (kind.SelectedIndex == 3) {
+        if (kind.SelectedIndex == ModularMode) {
           g.FillEllipse(Brushes.Pink, 65, 65, 320, 320);
           g.FillEllipse(Brushes.MediumSlateBlue, 119, 124, 99, 111);
           g.FillEllipse(Brushes.MediumSlateBlue, 232, 124, 99, 111);
@@ -340,7 +340,7 @@ internal sealed partial class Studio : Form {
     CommitHistory();
     // The name replaces the title only while the project still has its default untitled title.
     if (activeProject != null && projectTitle.Text == ProjectLibrary.Kinds[activeProject.Kind] + " sem título") projectTitle.Text = name;
-    pixels = SampleImage(source, kind.SelectedIndex == 3, out imageW, out imageH, out imageColors);
+    pixels = SampleImage(source, kind.SelectedIndex == ModularMode, out imageW, out imageH, out imageColors);
     edits = new sbyte[pixels.Length];
     projectName = name;
     // While loading is set, UpdateMask returns at once, so changing these controls does not
@@ -394,7 +394,7 @@ internal sealed partial class Studio : Form {
     if (loading || pixels == null) return;
     // In colour mode the mask is left empty and brush edits, threshold and caption are not
     // applied.
-    if (kind.SelectedIndex == 3 && imageColors != null) {
+    if (kind.SelectedIndex == ModularMode && imageColors != null) {
       current = new Mask(imageW, imageH);
       artwork.ShowColors(imageW, imageH, imageColors);
       MarkDirty2D();

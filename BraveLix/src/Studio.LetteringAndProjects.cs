@@ -14,7 +14,7 @@ namespace BraveLix
         void ResetHandle()
         {
             CommitHistory();
-            handleStyle.SelectedIndex = 14;
+            handleStyle.SelectedIndex = Solid.ReferenceHandle;
             // Grip height is 21/23 and grip diameter 18/23 of the width, rounded to 0.1 and
             // clamped to each control. Example: width 23 gives 21 and 18.
             gripHeight.Value = Math.Max(gripHeight.Minimum, Math.Min(gripHeight.Maximum,
@@ -60,7 +60,7 @@ namespace BraveLix
         {
             Vector3D scale = new Vector3D((double)poseScale[0].Value / 100.0,
                 (double)poseScale[1].Value / 100.0, (double)poseScale[2].Value / 100.0);
-            if (kind.SelectedIndex == 2)
+            if (kind.SelectedIndex == LetteringMode)
             {
                 LetteringSettings settings = ReadLettering();
                 // Caps the Y scale so the initial stays within 200 in Y. Example: height 120 at
@@ -292,7 +292,7 @@ namespace BraveLix
             current = null; imageW = imageH = 0; artwork.ClearMask();
             projectName = "bravelix";
             // Lettering projects keep their generated model, since it doesn't come from the image.
-            if (kind.SelectedIndex != 2) ResetGeneratedModel();
+            if (kind.SelectedIndex != LetteringMode) ResetGeneratedModel();
             CommitHistory();
             // After removing a mosaic, history restarts from the current state, so that removal
             // cannot be undone; only the image message mentions Desfazer.
@@ -400,9 +400,9 @@ namespace BraveLix
         /// <summary>
         /// Lettering (2) and converter (5) projects have no editable image.
         /// </summary>
-        bool CanEditImage { get { return activeProject != null && activeProject.Kind != 2 && activeProject.Kind != 5; } }
+        bool CanEditImage { get { return activeProject != null && activeProject.Kind != LetteringMode && activeProject.Kind != ConverterMode; } }
 
-        bool ConverterActive { get { return activeProject != null && activeProject.Kind == 5; } }
+        bool ConverterActive { get { return activeProject != null && activeProject.Kind == ConverterMode; } }
 
         void NewProject()
         {
@@ -453,7 +453,7 @@ namespace BraveLix
         void CreateProject(int type)
         {
             // The converter starts from its own last settings, not the startup values.
-            if (type == 5)
+            if (type == ConverterMode)
             {
                 ProjectDocument converterDoc = new ProjectDocument {
                     Id = Guid.NewGuid().ToString("N"), Kind = type,
@@ -471,7 +471,7 @@ namespace BraveLix
             {
                 settings["espessura_base"] = 4m;
                 settings["altura_relevo"] = 26m;
-                settings["ejetor_altura"] = 30m; settings["ejetor_estilo"] = 5;
+                settings["ejetor_altura"] = 30m; settings["ejetor_estilo"] = CutterOptions.NoHandle;
                 settings["ejetor_haste_altura"] = 15;
                 settings["ejetor_haste_diametro"] = 10; settings["folga_ejetor"] = 0.40m;
                 settings["ejetor_pegador_largura"] = 10; settings["ejetor_pegador_altura"] = 3;
@@ -480,10 +480,10 @@ namespace BraveLix
                 settings["ejetor_marca_tipo"] = 0;
             }
             if (type == 0) foreach (KeyValuePair<string, object> item in StampDefaults) settings[item.Key] = item.Value;
-            if (type == 4)
+            if (type == MoldMode)
             {
                 settings["diametro"] = 40m; settings["espessura_base"] = 3m; settings["altura_relevo"] = 20m;
-                settings["traco_contorno"] = 2.4m; settings["forma_perfil"] = 1;
+                settings["traco_contorno"] = 2.4m; settings["forma_perfil"] = MoldOptions.Draft;
                 settings["forma_angulo"] = 3m; settings["forma_furo"] = true;
                 settings["forma_furo_diametro"] = 2m; settings["forma_furo_x"] = 0m;
                 settings["forma_furo_y"] = 0m; settings["forma_detalhe"] = 2m;
@@ -491,7 +491,7 @@ namespace BraveLix
                 settings["forma_silicone_topo"] = 5m;
             }
             if (type == 1) settings["ejetor_boleado"] = 0m;
-            if (type == 2)
+            if (type == LetteringMode)
             {
                 settings["letreiro_altura"] = 120;
                 settings["letreiro_base"] = 30;
@@ -506,7 +506,7 @@ namespace BraveLix
             // kind's default (20 for 4, 26 for 1, otherwise 5). This runs after StampDefaults and
             // overrides it. Convert.ToDecimal accepts both boxed int and decimal.
             if ((int)Convert.ToDecimal(startupValues["modelo"], CultureInfo.InvariantCulture) != type)
-                settings["altura_relevo"] = type == 4 ? 20m : type == 1 ? 26m : 5m;
+                settings["altura_relevo"] = type == MoldMode ? 20m : type == 1 ? 26m : 5m;
             ProjectDocument document = new ProjectDocument { Id = Guid.NewGuid().ToString("N"), Kind = type,
                 Title = ProjectLibrary.Kinds[type] + " sem título", Settings = settings };
             library.Save(document);
@@ -536,7 +536,7 @@ namespace BraveLix
         {
             ProjectDocument doc = library.Open(id);
             bool noticeOutlineFix = false;
-            if (doc.Kind == 5) { OpenConverter(doc); return; }
+            if (doc.Kind == ConverterMode) { OpenConverter(doc); return; }
             converter.CloseImages();
             converter.Visible = false; scroller.Visible = true;
             byte[] imageBytes = string.IsNullOrEmpty(doc.Image) ? null : Convert.FromBase64String(doc.Image);
@@ -567,7 +567,7 @@ namespace BraveLix
                 restored["modelo"] = doc.Kind;
                 // Mould projects saved without the revision marker and with detail 0 or missing
                 // get 2 mm; the project is then saved once, which adds the marker.
-                if (doc.Kind == 4 && !restored.ContainsKey("forma_detalhe_revisado")
+                if (doc.Kind == MoldMode && !restored.ContainsKey("forma_detalhe_revisado")
                     && (!restored.TryGetValue("forma_detalhe", out object oldDetail)
                         || Convert.ToDecimal(oldDetail, CultureInfo.InvariantCulture) == 0))
                 { restored["forma_detalhe"] = 2m; noticeOutlineFix = true; }
@@ -586,7 +586,7 @@ namespace BraveLix
                 history.Clear(); historyIndex = -1;
                 home.Visible = false; workspace.Visible = true; workspace.BringToFront();
                 Text = "BraveLix · " + ProjectLibrary.Kinds[doc.Kind];
-                Say(doc.Kind == 2 ? "Preencha o nome e a inicial do letreiro." : "Abra uma imagem ou continue o projeto salvo.");
+                Say(doc.Kind == LetteringMode ? "Preencha o nome e a inicial do letreiro." : "Abra uma imagem ou continue o projeto salvo.");
             } finally { openingProject = false; }
             CommitHistory(); projectChanged = false; projectSaveTimer.Stop();
             if (noticeOutlineFix) { SaveActiveProject(true); Say("Os traços internos do desenho agora saem em relevo no fundo da forma (Detalhes do desenho no fundo: 2 mm)."); }
@@ -610,14 +610,14 @@ namespace BraveLix
             ProjectDocument doc = activeProject;
             string title = projectTitle.Text.Trim();
             doc.Title = title.Length == 0 ? ProjectLibrary.Kinds[doc.Kind] + " sem título" : title;
-            if (doc.Kind == 5)
+            if (doc.Kind == ConverterMode)
             {
                 doc.Settings = converter.CaptureSettings(); doc.Settings["modelo"] = doc.Kind;
                 doc.Thumbnail = converter.Thumbnail() ?? doc.Thumbnail;
                 library.Save(doc); projectChanged = false; return;
             }
             doc.Settings = CaptureControls(); doc.Settings["modelo"] = doc.Kind;
-            if (doc.Kind == 4) doc.Settings["forma_detalhe_revisado"] = true;
+            if (doc.Kind == MoldMode) doc.Settings["forma_detalhe_revisado"] = true;
             doc.Image = pixels == null ? null : Convert.ToBase64String(pixels);
             doc.ImageColors = imageColors == null ? null : Convert.ToBase64String(imageColors);
             doc.Edits = null;
@@ -644,7 +644,7 @@ namespace BraveLix
             try
             {
                 Bitmap live = meshes.Count > 0 ? viewer.Snapshot() : null;
-                Control source = kind.SelectedIndex == 2 ? (Control)letteringCanvas : current != null ? artwork : null;
+                Control source = kind.SelectedIndex == LetteringMode ? (Control)letteringCanvas : current != null ? artwork : null;
                 // Uses the live 3D view when meshes exist; otherwise the lettering canvas or the
                 // artwork, and sources smaller than 8 pixels are skipped.
                 if (live == null && (source == null || source.Width < 8 || source.Height < 8)) return null;

@@ -91,7 +91,7 @@ namespace BraveLix {
     WickX=(double)moldWickX.Value,WickY=(double)moldWickY.Value,DetailDepth=(double)moldDetail.Value,Smoothing=(double)bladeCurve.Value,
     Silicone=moldType.SelectedIndex==1,SiliconeGap=(double)moldGap.Value,SiliconeCover=(double)moldCover.Value
    };
-   bool mold=kind.SelectedIndex==4;
+   bool mold=kind.SelectedIndex==MoldMode;
    // Mold (kind 4) takes precedence. The modular cutter uses the rgb buffer and ignores the mask.
    if(mold)return image=>new List<Solid>{Solid.GenerateMold(image,face,baseValue,height,stroke,lineSmooth,moldSettings)};
    return image=>modular
@@ -126,7 +126,7 @@ namespace BraveLix {
    return name.Length>0?name:fallback;
   }
   string ModelFileName(){
-   return kind.SelectedIndex==2?SafeName(signName.Text,"letreiro"):projectName;
+   return kind.SelectedIndex==LetteringMode?SafeName(signName.Text,"letreiro"):projectName;
   }
   static List<Mesh> Build(IEnumerable<Solid> next){
    var items=next.Select(Mesh.From).ToList();
@@ -285,7 +285,7 @@ namespace BraveLix {
    RestoreControls((Dictionary<string,object>)values);
    presetApplied=true;if(!string.IsNullOrWhiteSpace(caption.Text))QueueText();textTimer.Stop();UpdateMask();RefreshLettering();
    // loading is false here, so this counts as an edit for a sign without an image.
-   if(pixels==null&&kind.SelectedIndex==2)MarkDirty();
+   if(pixels==null&&kind.SelectedIndex==LetteringMode)MarkDirty();
   }
   void RestoreControls(Dictionary<string,object> values){
    var actions=new List<Action>();
@@ -358,7 +358,7 @@ namespace BraveLix {
     RestoreControls(state.Values);
     cuts.Clear();cuts.AddRange(state.Cuts);
     textTimer.Stop();
-    bool ready=kind.SelectedIndex==2?!string.IsNullOrWhiteSpace(signName.Text)&&!string.IsNullOrWhiteSpace(signInitial.Text):pixels!=null;
+    bool ready=kind.SelectedIndex==LetteringMode?!string.IsNullOrWhiteSpace(signName.Text)&&!string.IsNullOrWhiteSpace(signInitial.Text):pixels!=null;
     // The model is rebuilt only if it was generated before and the restored state has its input:
     // both sign texts for kind 2, or an image otherwise.
     started=generated&&ready;

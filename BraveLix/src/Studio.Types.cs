@@ -18,7 +18,7 @@ namespace BraveLix {
             { "altura_relevo", 5m }, { "traco_contorno", 1.4m }, { "tipo_relevo", 0 }, { "espelhar", true },
             { "largura_topo", 100m }, { "largura_inferior", 100m }, { "espessura_relevo", 0m },
             { "suavizar_contorno", 5m }, { "arredondamento_relevo", 0.45m }, { "desenho_x", 0m }, { "desenho_y", 0m },
-            { "diametro", 23m }, { "espessura_base", 4m }, { "arredondamento_base", 1m }, { "estilo_cabo", 14 },
+            { "diametro", 23m }, { "espessura_base", 4m }, { "arredondamento_base", 1m }, { "estilo_cabo", Solid.ReferenceHandle },
             { "altura_cabo", 21m }, { "diametro_pegador", 18m }, { "topo_cabo", 0m }, { "borda_pegador", false }
         };
 
