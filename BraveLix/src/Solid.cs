@@ -321,7 +321,7 @@ namespace BraveLix
             }
             int relief = marking == null && designRelief == null ? 0 : Math.Max(1, (int)Math.Round(options.MarkHeight / step));
 
-            double clickHeight = shapeDepth.Max(), dome = options.FaceDome > 0 && clickHeight > 0 ? options.FaceDome / step : 0;
+            double deepestInside = shapeDepth.Max(), dome = options.FaceDome > 0 && deepestInside > 0 ? options.FaceDome / step : 0;
             float[] domeHeight = null, domeScale = null;
             if (dome > 0)
             {
@@ -418,19 +418,19 @@ namespace BraveLix
                 }
                 if (maximumChange < tolerance) break;
             }
-            double scaleLimit = field.Max();
+            double fieldPeak = field.Max();
             height = new float[w * h]; scale = new float[w * h];
             // An empty region gives a flat height with unit scale.
-            if (scaleLimit <= 0) { for (int i = 0; i < scale.Length; i++) scale[i] = 1; return; }
+            if (fieldPeak <= 0) { for (int i = 0; i < scale.Length; i++) scale[i] = 1; return; }
             // For a disc of radius R the field peaks at R²/4, so c recovers R and drop becomes the
             // squared distance from the centre. The height is then a spherical cap of half-width c
             // and height peak (capped at 0.85c), stretched to reach depth. Example: c = 20 and
             // depth 8 give peak 8, sphere radius (400 + 64)/16 = 29 and a centre height of 29 - 21
             // = 8.
-            double c = Math.Sqrt(4 * scaleLimit), peak = Math.Min(depth, c * 0.85), radius = (c * c + peak * peak) / (2 * peak);
+            double c = Math.Sqrt(4 * fieldPeak), peak = Math.Min(depth, c * 0.85), radius = (c * c + peak * peak) / (2 * peak);
             for (int i = 0; i < field.Length; i++) if (region[i])
                 {
-                    double drop = Math.Max(0, 4 * (scaleLimit - field[i]));
+                    double drop = Math.Max(0, 4 * (fieldPeak - field[i]));
                     height[i] = (float)Math.Max(0, (Math.Sqrt(Math.Max(0, radius * radius - drop)) - (radius - peak)) * depth / peak);
                 }
             // Three 3×3 box blurs soften the cap's rim. The blur also spreads a little height just

@@ -207,12 +207,12 @@ namespace BraveLix
                 // Plate index 0 selects the textured PEI plate; any other index selects the
                 // high-temp plate.
                 string bed = plate.SelectedIndex == 0 ? "Textured PEI Plate" : "High Temp Plate"; double rotation = (double)angle.Value;
-                bool material = abs.SelectedIndex == 1, supports = printSupports.Checked;
+                bool bambuAbs = abs.SelectedIndex == 1, supports = printSupports.Checked;
                 slicing = true;
                 using (var work = new GenerationProgress("Fatiando para Bambu Lab P1S"))
                 {
                     work.Step(15, "Bico de 0,4 mm · ABS · aguardando o Bambu Studio…"); work.Show(this);
-                    await Task.Run(() => BambuSlice.Create(executable, output, pieces, rotation, material, bed, supports));
+                    await Task.Run(() => BambuSlice.Create(executable, output, pieces, rotation, bambuAbs, bed, supports));
                 }
                 if (IsDisposed) return;
                 Say("Projeto fatiado e salvo. Confira a placa no Bambu Studio antes de enviar à impressora.");

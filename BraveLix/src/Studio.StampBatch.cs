@@ -129,7 +129,7 @@ namespace BraveLix
             // the thread pool.
             var executable = bambuPath;
             var bed = plate.SelectedIndex == 0 ? "Textured PEI Plate" : "High Temp Plate";
-            var material = abs.SelectedIndex == 1;
+            var bambuAbs = abs.SelectedIndex == 1;
             var supports = printSupports.Checked;
             var failures = new List<string>();
             slicing = true;
@@ -152,7 +152,7 @@ namespace BraveLix
                         reporter.Report(Tuple.Create(i * 100 / pieces.Count,
                             "Placa " + (i + 1) + " de " + pieces.Count));
                         // One plate failing is recorded and the loop goes on to the next.
-                        try { BambuSlice.Create(executable, Path.Combine(folder, model.Name + ".gcode.3mf"), model, 0, material, bed, supports); }
+                        try { BambuSlice.Create(executable, Path.Combine(folder, model.Name + ".gcode.3mf"), model, 0, bambuAbs, bed, supports); }
                         catch (Exception pieceError) { failures.Add(model.Name + ": " + pieceError.Message); }
                     }
                     // falhas.txt exists only when at least one plate failed.

@@ -55,20 +55,20 @@ internal static class Setup {
   var target=Path.Combine(folder,"BraveLix.exe");
   // Decompress into a uniquely named temp file in the same folder so a partial write never
   // replaces the working executable. Both File.Replace and File.Move then stay on one volume.
-  string install=Path.Combine(folder,"BraveLix-"+Guid.NewGuid().ToString("N")+".tmp");
+  string temporary=Path.Combine(folder,"BraveLix-"+Guid.NewGuid().ToString("N")+".tmp");
   try{
    using(var payload=typeof(Setup).Assembly.GetManifestResourceStream("BraveLix.exe.gz"))
-   using(var output=new FileStream(install,FileMode.CreateNew,FileAccess.Write)){
+   using(var output=new FileStream(temporary,FileMode.CreateNew,FileAccess.Write)){
     if(payload==null)throw new InvalidOperationException("O instalador não contém o executável do BraveLix.");
     using(var unzip=new GZipStream(payload,CompressionMode.Decompress))unzip.CopyTo(output);
    }
    // File.Replace needs the target to exist already, so a first install falls back to File.Move.
-   if(File.Exists(target))File.Replace(install,target,null);
-   else File.Move(install,target);
+   if(File.Exists(target))File.Replace(temporary,target,null);
+   else File.Move(temporary,target);
    // This copy of the setup is what the uninstall entry runs. Overwriting lets updates refresh it.
    File.Copy(setupPath,Path.Combine(folder,InstallerFile),true);
   }catch(IOException ex){throw new IOException("Não foi possível atualizar os arquivos. Feche o BraveLix se estiver aberto e execute o instalador novamente.",ex);}
-  finally{if(File.Exists(install))File.Delete(install);}
+  finally{if(File.Exists(temporary))File.Delete(temporary);}
  }
  static void Register(string folder,string app){
   using(var key=Registry.CurrentUser.CreateSubKey(UninstallKey)){
